@@ -1,0 +1,4 @@
+namespace MoreRewards.Adapters
+{
+    internal readonly record struct InterestTerms(float Rate, int Cap);
+}

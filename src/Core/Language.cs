@@ -1,0 +1,10 @@
+/*
+ * Menu languages; Chinese picks a setting description's second line.
+ */
+namespace MoreRewards.Core;
+
+public enum Language
+{
+    English,
+    Chinese
+}

@@ -1,0 +1,13 @@
+/*
+ * Enumerates the five kinds of lock move the mod distinguishes.
+ */
+namespace MoreRewards.Core;
+
+public enum LockMove
+{
+    UnpinGame,
+    RemoveExtra,
+    PinGame,
+    AddExtra,
+    Full
+}
