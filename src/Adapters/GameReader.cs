@@ -229,7 +229,7 @@ internal static class GameReader
                 choices[name] = effect;
         }
         // Fields are read only for the chosen rows, not for every duplicate.
-        return choices.ToDictionary(pair => pair.Key, pair => RowFields.ReadAll(pair.Value), StringComparer.Ordinal);
+        return choices.ToDictionary(pair => pair.Key, pair => (IReadOnlyList<FieldSet>)RowFields.ReadAll(pair.Value), StringComparer.Ordinal);
     }
 
     private static IReadOnlyList<int> Needs(Config_Talent row, Il2CppSystem.Collections.Generic.Dictionary<int, Config_ConditionSet> conditions)

@@ -119,7 +119,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
     /// Judges a single blessing without waiting for the build. Null means the id is neither in the
     /// built table nor a blessing talent.
     /// </summary>
-    public (string? Why, int Base, bool MissingChain)? ShopCheck(int id,
+    public (string? Block, int Base, bool Wider)? ShopCheck(int id,
         SurvivalPlanningComponent planning, int day, ScreenSettings settings, RunBook book, Language language)
     {
         if (PlanRowOf(id) is not { } row)

@@ -55,7 +55,7 @@ internal sealed class RewardsTab
         string? message = null;
         // Drains every queued message in one tick, so several messages sent in one frame are
         // handled in order.
-        while (_inbox.TryTake(ref message))
+        while (_inbox.TryTake(out message))
         {
             // Each taken message is reduced to a verb by RewardsPage.Verb; a save verb carries the
             // JSON after its save| prefix.

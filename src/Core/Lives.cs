@@ -81,7 +81,7 @@ public static class RewardKind
         ("food", new("Food|Satiety|Nutrition|Eat|Metabolism|Stomach|Corrosion|Endurance|Process_Adapt|Deep_Sleep|Tired")),
     };
 
-    public static string Category(string script, IEnumerable<string> setFields)
+    public static string Category(string script, params IEnumerable<string> setFields)
     {
         // Only this exact script takes the field path, where satiety is checked before speed, so a
         // reward setting both is food.

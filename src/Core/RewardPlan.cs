@@ -368,7 +368,7 @@ public sealed record RewardPlan(
             // With a game chain of 300 to 304 and three listed levels, 303 and 304 get Available
             // 0.
             foreach (int id in Chain(reward.Id).Where(id => id > top))
-                pending.Rows.Add(new(Table.Talent, id, null, [Whole("Available", 0)]));
+                pending.Rows.Add(new(Table.Reward, id, null, [Whole("Available", 0)]));
         }
 
         /// <summary>A reward the game has and its next tiers, at most ten of them.</summary>
@@ -518,7 +518,7 @@ public sealed record RewardPlan(
             AddText(on, "Name", "Reward", level.Id, level.Name, pending);
             AddText(on, "Dec", "Reward", level.Id, level.Description, pending);
             // Only new tiers copy a source row; game tiers are edited in place.
-            pending.Rows.Add(new(Table.Talent, level.Id, level.IsNew ? level.Source : null, on));
+            pending.Rows.Add(new(Table.Reward, level.Id, level.IsNew ? level.Source : null, on));
             pending.Pools.AddRange(level.Pools.Select(pool => new PoolEdit(pool.Group, level.Id, pool.Weight)));
         }
 

@@ -1,0 +1,80 @@
+// The host program: does the host's part for the plug-in (the mod loader, the engine's frames, the
+// game) and reads typed commands. Usage: Host [GAME_FOLDER] [--wind]
+using System.Collections.Concurrent;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using GameCore.HotUpdate;
+using GameCore.HotUpdate.Battle.Logic;
+using GameCore.HotUpdate.ReduxUI;
+using MoreRewards;
+using UnityEngine;
+
+var folder = args.FirstOrDefault(arg => !arg.StartsWith("--")) ?? "game";
+Paths.SetGameRoot(folder);
+if (args.Contains("--wind")) IL2CPPChainloader.Instance.AddLoaded("com.dev.survivallog.windpower", typeof(WindPower.WindBoosts));
+var config = ConfigManager.Load(Path.Combine(AppContext.BaseDirectory, "game-data.json"));
+string Name(int id) => ConstantTextTools.GetLocalText(config.Get_Config_Talent(id)?.Name ?? "") ?? id.ToString();
+Reducer_Web_RogueSelect.Built += state => Console.WriteLine("cards: " + string.Join(" | ", Enumerable.Range(0, state.List.Count)
+    .Select(i => state.List[i]).Select(card => $"[{card.Slot}] {card.Id.Value} {Name(card.Id.Value)} ({card.Cost})"
+        + (card.Bought.Value ? " bought" : "") + (card.Pinned.Value ? " pinned" : ""))));
+Ac_PopText_AddPopText.Shown += text => Console.WriteLine("popup: " + text);
+
+var plugin = IL2CPPChainloader.Instance.Load<Plugin>();
+var world = BattleLogicWorld.Start(character: 1, points: 20);
+var results = world._SurvivalResultsManager;
+var planning = AgentTools.GetAgentComponent<SurvivalPlanningComponent>(world._AgentManager.GetLeadingRole());
+Console.WriteLine($"game folder {Paths.GameRootPath}; a run started on day 1 with {results.GetSurvivalPoint()} survival points");
+
+var commands = new BlockingCollection<string>();
+new Thread(() =>
+{
+    for (string line; (line = Console.ReadLine()) is not null;) commands.Add(line);
+    commands.Add("quit");
+}) { IsBackground = true }.Start();
+
+void State()
+{
+    Console.WriteLine($"day {world._GameTimeManager.GetDay()}, {results.GetSurvivalPoint()} survival points, refresh costs {GameKey.RefreshCost}, " +
+        $"coin rate {AgentTools.GetAgentComponent<AttributeComponent>(world._AgentManager.GetLeadingRole()).Value(AttrName.Attr_Rate_Coin):P1}");
+    Console.WriteLine("owned: " + string.Join(", ", planning._SaveCache_k__BackingField.Select(id => $"{id} {Name(id)}")));
+    Console.WriteLine("buffs: " + string.Join(", ", AgentTools.GetAgentComponent<BuffComponent>(world._AgentManager.GetLeadingRole()).Buffs));
+    Console.WriteLine("cards: " + string.Join(", ", State_Web_RogueSelect.Current.CachedSurvivalPlanIds) + $"; pinned {results._pinnedPlanId}");
+}
+
+while (true)
+{
+    Frames.Step();
+    if (!commands.TryTake(out var line, 1000 / Frames.PerSecond)) continue;
+    var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
+    try
+    {
+        switch (words[0])
+        {
+            case "quit": return;
+            case "day":
+                world.EndDay();
+                Console.WriteLine($"interest paid: {results.LastInterest}");
+                break;
+            case "settle":
+                results.SettleDailySurvivalPoints();
+                Console.WriteLine($"interest paid: {results.LastInterest}");
+                break;
+            case "refresh": results.RefreshSurvivalPlans(); break;
+            case "buy": Console.WriteLine(results.OnBuySurvivalPlan(int.Parse(words[1])) ? "bought" : "not bought"); break;
+            case "pin": results.OnPinSurvivalPlan(int.Parse(words[1]), int.Parse(words[2])); break;
+            case "set":
+                var key = words[1].Split('.', 2);
+                plugin.Config[key[0], key[1]].SetSerializedValue(words[2]);
+                Console.WriteLine($"{words[1]} = {plugin.Config[key[0], key[1]].BoxedValue}");
+                break;
+            case "wait": Frames.RunFor(double.Parse(words[1])); break;
+            case "state": State(); break;
+            default: Console.WriteLine("commands: day, refresh, buy ID, pin ID SLOT, settle, set Section.Key VALUE, wait SECONDS, state, quit"); break;
+        }
+    }
+    catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException)
+    {
+        Console.WriteLine($"{line}: {ex.Message}");
+    }
+}
