@@ -162,6 +162,7 @@ namespace GameCore.HotUpdate.Battle.Logic
         private readonly BattleLogicWorld _world;
         private int _points;
         private readonly HashSet<int> _cooldown = new();
+        private List<int> _shownToday = new();
 
         internal SurvivalResultsManager(BattleLogicWorld world) => _world = world;
 
@@ -203,12 +204,19 @@ namespace GameCore.HotUpdate.Battle.Logic
             _cooldown.Clear();
             foreach (var id in passed) _cooldown.Add(id);
             HasOffered = true;
+            _shownToday = new List<int>();
             Screen.BuyedTalentIds = new List<int>();
             ReduxUISystem.Open<WebUI_RogueSelect>();
+            Show(offer);
+        }
+
+        private void Show(List<int> offer)
+        {
+            foreach (var id in offer) _shownToday.Add(id);
             Ac_RogueSelect_WebRefreshSuccess.SendAction(offer);
         }
 
-        /// <summary>A refresh: charges the refresh cost, then offers again, passing over what is on screen and bought.</summary>
+        /// <summary>A refresh: charges the refresh cost, then offers again, passing over what was shown today and what is bought.</summary>
         public bool RefreshSurvivalPlans()
         {
             if (!TrySpendSurvivalPoint(GameKey.RefreshCost))
@@ -216,9 +224,9 @@ namespace GameCore.HotUpdate.Battle.Logic
                 Ac_PopText_AddPopText.SendAction("Text_NotEnoughPoints");
                 return false;
             }
-            var offer = Planning.GetRandomSurvivalPlanIds(_world._GameTimeManager.GetDay(), Screen.CachedSurvivalPlanIds,
+            var offer = Planning.GetRandomSurvivalPlanIds(_world._GameTimeManager.GetDay(), _shownToday,
                 Screen.BuyedTalentIds, _cooldown, _pinnedPlanId, _pinnedPlanSlot);
-            Ac_RogueSelect_WebRefreshSuccess.SendAction(offer);
+            Show(offer);
             return true;
         }
 

@@ -5,7 +5,9 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using GameCore.HotUpdate;
+using ExiledToolkit.Web;
 using GameCore.HotUpdate.Battle.Logic;
+using GameCore.HotUpdate.ReduxUI;
 using MoreRewards;
 using UnityEngine;
 using Xunit;
@@ -21,17 +23,57 @@ public sealed class PluginRun
         Paths.SetGameRoot(Directory.CreateTempSubdirectory("more-rewards-").FullName);
         Config = ConfigManager.Load(Path.Combine(AppContext.BaseDirectory, "game-data.json"));
         Plugin = IL2CPPChainloader.Instance.Load<Plugin>();
-        World = BattleLogicWorld.Start(character: 1, points: 20);
-        Frames.Step();
+        NewRun();
     }
 
     public ConfigManager Config { get; }
     public Plugin Plugin { get; }
-    public BattleLogicWorld World { get; }
+    public BattleLogicWorld World { get; private set; }
+
+    /// <summary>Starts a new run on day 1 with 20 survival points.</summary>
+    public void NewRun()
+    {
+        World = BattleLogicWorld.Start(character: 1, points: 20);
+        SurvivalPlanningComponent.Dice = new Random(7);
+        Frames.Step();
+    }
     public SurvivalResultsManager Results => World._SurvivalResultsManager;
+    public SurvivalPlanningComponent Planning => AgentTools.GetAgentComponent<SurvivalPlanningComponent>(World._AgentManager.GetLeadingRole());
     public string LogFile => Path.Combine(Paths.GameRootPath, "BepInEx", "more-rewards.log");
 
-    public ConfigEntryBase Setting(string section, string key) => Plugin.Config[section, key];
+    public List<int> Cards => State_Web_RogueSelect.Current.CachedSurvivalPlanIds.ToList();
+
+    /// <summary>Sets a setting until the result is disposed.</summary>
+    public IDisposable Set(string section, string key, object value)
+    {
+        var entry = Plugin.Config[section, key];
+        var old = entry.BoxedValue;
+        entry.BoxedValue = value;
+        return new Undo(() => entry.BoxedValue = old);
+    }
+
+    /// <summary>Runs frames long enough for every once-a-second check to run.</summary>
+    public void Wait(double seconds = 1.1) => Frames.RunFor(seconds);
+
+    /// <summary>What the mod logs while the action runs.</summary>
+    public string LogOf(Action action)
+    {
+        var before = File.ReadAllText(LogFile).Length;
+        action();
+        return File.ReadAllText(LogFile)[before..];
+    }
+
+    /// <summary>Saves the rewards file through the Rewards tab, applied within a second.</summary>
+    public void SaveRewards(string json)
+    {
+        PageInbox.Post("slmod|morerewards|rewards|save|" + json);
+        Wait();
+    }
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
 }
 
 [CollectionDefinition("plugin")]
