@@ -273,10 +273,12 @@ namespace GameCore.HotUpdate.Battle.Logic
 
         public bool HasActivated(int talentId) => _SaveCache_k__BackingField.Contains(talentId);
 
+        /// <summary>Gives the plan's buff; one that can be taken again is not kept among the owned.</summary>
         internal void Activate(int talentId)
         {
-            _SaveCache_k__BackingField.Add(talentId);
-            var buff = Config.Get_Config_Talent(talentId).BuffID;
+            var row = Config.Get_Config_Talent(talentId);
+            if (!row.IsReget) _SaveCache_k__BackingField.Add(talentId);
+            var buff = row.BuffID;
             if (buff != 0) AgentTools.GetAgentComponent<BuffComponent>(_role).AddBuff(_role.InstanceId, buff);
         }
 

@@ -21,12 +21,14 @@ public sealed class PluginRun
     public PluginRun()
     {
         Paths.SetGameRoot(Directory.CreateTempSubdirectory("more-rewards-").FullName);
-        Config = ConfigManager.Load(Path.Combine(AppContext.BaseDirectory, "game-data.json"));
+        ConfigManager.Load(DataFile);
+        IL2CPPChainloader.Instance.AddLoaded("com.dev.survivallog.windpower", typeof(WindPower.WindBoosts));
         Plugin = IL2CPPChainloader.Instance.Load<Plugin>();
         NewRun();
     }
 
-    public ConfigManager Config { get; }
+    public static string DataFile => Path.Combine(AppContext.BaseDirectory, "game-data.json");
+    public ConfigManager Config => Singletons.Get<ConfigManager>();
     public Plugin Plugin { get; }
     public BattleLogicWorld World { get; private set; }
 

@@ -1,0 +1,41 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace MoreRewards.Tests;
+
+// The host program as a process: the start command, with its own game folder.
+public sealed class HostTests
+{
+    private static string Run(string folder, string commands, params string[] options)
+    {
+        var host = AppContext.BaseDirectory.Replace($"{Path.DirectorySeparatorChar}tests{Path.DirectorySeparatorChar}",
+            $"{Path.DirectorySeparatorChar}example{Path.DirectorySeparatorChar}");
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(host, "Host.dll"), folder, .. options])
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true,
+        };
+        using var process = Process.Start(start)!;
+        process.StandardInput.Write(commands);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(60_000));
+        return output;
+    }
+
+    [Fact]
+    public void Without_Wind_Power_the_wind_rewards_and_the_users_wind_rewards_stay_out()
+    {
+        var folder = Directory.CreateTempSubdirectory("more-rewards-host-").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "MoreRewards.Rewards.json"), """
+            { "rewards": [ { "id": 1404, "copyFrom": 1071, "give": { "effect": "mr:wind-power", "fields": { "FloatValue0": 0.5 } } },
+                           { "id": 1001, "cost": 2 } ] }
+            """);
+        var output = Run(folder, "wait 1.2\nquit\n");
+        var written = output.Split('\n').Single(line => line.Contains("rewards file: ") && line.Contains(" written"));
+        Assert.Contains("1001", written);
+        Assert.DoesNotContain("1404", written);
+        Assert.DoesNotContain("1301", written);
+        Assert.Contains("started: on, interest off (the game's cap of 10)", output);
+    }
+}
