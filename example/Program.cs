@@ -39,6 +39,8 @@ void State()
     Console.WriteLine("owned: " + string.Join(", ", planning._SaveCache_k__BackingField.Select(id => $"{id} {Name(id)}")));
     Console.WriteLine("buffs: " + string.Join(", ", AgentTools.GetAgentComponent<BuffComponent>(world._AgentManager.GetLeadingRole()).Buffs));
     Console.WriteLine("cards: " + string.Join(", ", State_Web_RogueSelect.Current.CachedSurvivalPlanIds) + $"; pinned {results._pinnedPlanId}");
+    Console.WriteLine($"bag: {world._ItemManager.Bag.Count} items, {world._DropItemManager.Ground.Sum(drop => drop.Count)} on the ground; gold {world._AgentManager.GetLeadingRole().Gold}"
+        + (args.Contains("--wind") ? $"; wind power x{WindPower.WindBoosts.Multiplier()}" : ""));
 }
 
 while (true)
