@@ -3,6 +3,7 @@
 using System.Collections.Concurrent;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using ExiledToolkit.Web;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using GameCore.HotUpdate.ReduxUI;
@@ -19,6 +20,8 @@ Reducer_Web_RogueSelect.Built += state => Console.WriteLine("cards: " + string.J
         + (card.Bought.Value ? " bought" : "") + (card.Pinned.Value ? " pinned" : ""))));
 Ac_PopText_AddPopText.Shown += text => Console.WriteLine("popup: " + text);
 
+var view = WebView.IsInstalled ? await WebView.OpenAsync() : null;
+Console.WriteLine(view is null ? "no web view: chromium is not installed" : "the web view is open");
 var plugin = IL2CPPChainloader.Instance.Load<Plugin>();
 var world = BattleLogicWorld.Start(character: 1, points: 20);
 var results = world._SurvivalResultsManager;
@@ -53,7 +56,9 @@ while (true)
     {
         switch (words[0])
         {
-            case "quit": return;
+            case "quit":
+                if (view is not null) await view.DisposeAsync();
+                return;
             case "day":
                 world.EndDay();
                 Console.WriteLine($"interest paid: {results.LastInterest}");
@@ -72,10 +77,24 @@ while (true)
                 break;
             case "wait": Frames.RunFor(double.Parse(words[1])); break;
             case "state": State(); break;
-            default: Console.WriteLine("commands: day, refresh, buy ID, pin ID SLOT, settle, set Section.Key VALUE, wait SECONDS, state, quit"); break;
+            case "click" when view is not null:
+                await view.Settled();
+                await view.Page.ClickAsync(line[6..]);
+                break;
+            case "text" when view is not null:
+                await view.Settled();
+                Console.WriteLine(await view.Page.EvaluateFunctionAsync<string>(
+                    "css => [...document.querySelectorAll(css)].map(node => node.innerText).join('\\n')", line[5..]));
+                break;
+            case "shot" when view is not null:
+                await view.Settled();
+                await view.Page.ScreenshotAsync(words[1], new PuppeteerSharp.ScreenshotOptions { FullPage = true });
+                Console.WriteLine("saved " + words[1]);
+                break;
+            default: Console.WriteLine("commands: day, refresh, buy ID, pin ID SLOT, settle, set Section.Key VALUE, wait SECONDS, state, click CSS, text CSS, shot FILE.png, quit"); break;
         }
     }
-    catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException)
+    catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException or PuppeteerSharp.PuppeteerException)
     {
         Console.WriteLine($"{line}: {ex.Message}");
     }
