@@ -175,8 +175,6 @@ namespace BepInEx.Configuration
             : base(file, definition, typeof(T), description ?? new ConfigDescription(""))
             => _value = Fit(defaultValue);
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
