@@ -23,6 +23,20 @@ public sealed class HostTests
     }
 
     [Fact]
+    public void The_start_loads_the_plugin_which_binds_its_settings_writes_the_default_rewards_file_and_logs_its_start()
+    {
+        var folder = Directory.CreateTempSubdirectory("more-rewards-host-").FullName;
+        Assert.Contains("More Rewards 0.12.2 started: on, interest off (the game's cap of 10)", Run(folder, "wait 0.5\nquit\n"));
+        var settings = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "com.dev.survivallog.morerewards.cfg"));
+        Assert.Contains("## How many rewards you can choose from at the end of a day", settings);
+        Assert.Contains("[Shop]", settings);
+        Assert.Contains("OptionCount = 3", settings);
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "rewards.default.json")),
+            File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "MoreRewards.Rewards.json")));
+        Assert.Contains("started: on, interest off (the game's cap of 10)", File.ReadAllText(Path.Combine(folder, "BepInEx", "more-rewards.log")));
+    }
+
+    [Fact]
     public void Without_Wind_Power_the_wind_rewards_and_the_users_wind_rewards_stay_out()
     {
         var folder = Directory.CreateTempSubdirectory("more-rewards-host-").FullName;
@@ -36,6 +50,5 @@ public sealed class HostTests
         Assert.Contains("1001", written);
         Assert.DoesNotContain("1404", written);
         Assert.DoesNotContain("1301", written);
-        Assert.Contains("started: on, interest off (the game's cap of 10)", output);
     }
 }

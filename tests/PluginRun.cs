@@ -78,5 +78,15 @@ public sealed class PluginRun
     }
 }
 
+/// <summary>The web view as the tests see it: keeps every script the plug-in runs there, answers none.</summary>
+public sealed class SentScripts(string global) : IWebView
+{
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Scripts = new();
+
+    public void Run(string javaScript, Action<string> reply) => Scripts.Enqueue(javaScript);
+
+    public string Last(string call) => Scripts.LastOrDefault(script => script.Contains(global + "." + call + "(")) ?? "";
+}
+
 [CollectionDefinition("plugin")]
 public sealed class PluginCollection : ICollectionFixture<PluginRun>;

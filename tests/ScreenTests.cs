@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using ExiledToolkit.Web;
 using GameCore.HotUpdate.ReduxUI;
 using MoreRewards.Adapters;
@@ -12,16 +11,7 @@ namespace MoreRewards.Tests;
 public sealed class ScreenTests : IDisposable
 {
     private readonly PluginRun run;
-    private readonly Sent sent = new();
-
-    private sealed class Sent : IWebView
-    {
-        public readonly ConcurrentQueue<string> Scripts = new();
-
-        public void Run(string javaScript, Action<string> reply) => Scripts.Enqueue(javaScript);
-
-        public string Last(string call) => Scripts.LastOrDefault(script => script.Contains("__slmorerewards." + call + "(")) ?? "";
-    }
+    private readonly SentScripts sent = new("__slmorerewards");
 
     public ScreenTests(PluginRun run)
     {
