@@ -51,4 +51,33 @@ public sealed class HostTests
         Assert.DoesNotContain("1404", written);
         Assert.DoesNotContain("1301", written);
     }
+
+    [Fact]
+    public void In_the_web_view_the_cards_get_lock_buttons_and_settings_and_the_rewards_tab_loads_and_saves()
+    {
+        Assert.True(File.Exists("/usr/bin/chromium"), "the web view needs Debian's chromium");
+        var output = Run(Directory.CreateTempSubdirectory("more-rewards-host-").FullName, """
+            set Locks.MaxLocked 2
+            day
+            wait 3
+            click .card[data-slot="0"] .mr-lock
+            wait 1
+            click .card[data-slot="1"] .mr-lock
+            wait 2
+            text #cards
+            click .mr-settings
+            wait 1
+            text #mr-list
+            text #mr-game
+            click #mr-save
+            wait 1.5
+            text #mr-saved
+            quit
+
+            """);
+        Assert.Equal(2, output.Split("Unlock").Length - 1);
+        Assert.Contains("Locks · MaxLocked", output);
+        Assert.Contains("1001\tSturdy Boots I", output);
+        Assert.Contains("Saved. The changes apply now.", output);
+    }
 }
