@@ -101,6 +101,7 @@
       box.append(el('div', 'mr-left', data.left === null ? say('No limit today', '今日不限次数') : say(data.left + ' buys left today', '今日还可购买 ' + data.left + ' 次')));
       for (const row of data.rows) {
         const line = el('div', 'mr-row' + (row.why ? ' mr-unavailable' : ''));
+        if (row.why) line.style.opacity = '0.5';
         line.dataset.id = row.id;
         line.append(el('span', 'mr-name', row.name), el('span', 'mr-price', ' ' + row.price + ' '));
         if (row.why) line.append(el('span', 'mr-why', row.why));

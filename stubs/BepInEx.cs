@@ -223,14 +223,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Takes the values in the file again, as the loader does when the file changes.</summary>
-        public void Reload()
-        {
-            Read();
-            foreach (var entry in _entries)
-                if (_read.TryGetValue((entry.Definition.Section, entry.Definition.Key), out var text)) entry.SetSerializedValue(text);
-        }
-
         public void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);

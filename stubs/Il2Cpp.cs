@@ -101,8 +101,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public void Insert(int index, T item) => Inner.Insert(index, item);
 
-        public bool Remove(T item) => Inner.Remove(item);
-
         public void RemoveAt(int index) => Inner.RemoveAt(index);
     }
 
@@ -130,10 +128,6 @@ namespace Il2CppSystem.Collections.Generic
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
 
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
-
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
-
-        public bool Remove(TKey key) => _items.Remove(key);
 
         public System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
 

@@ -235,20 +235,11 @@ namespace ExiledToolkit.Web
     /// <summary>Whether a page's text field has the keyboard, so game keys stay off.</summary>
     public sealed class WebKeyboard
     {
-        public static int Claims { get; private set; }
         public bool IsClaimed { get; private set; }
 
-        public void Claim()
-        {
-            if (!IsClaimed) Claims++;
-            IsClaimed = true;
-        }
+        public void Claim() => IsClaimed = true;
 
-        public void Release()
-        {
-            if (IsClaimed) Claims--;
-            IsClaimed = false;
-        }
+        public void Release() => IsClaimed = false;
     }
 
     /// <summary>Keeps a tab script installed in the mod panel.</summary>
