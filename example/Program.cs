@@ -15,8 +15,8 @@ Paths.SetGameRoot(folder);
 if (args.Contains("--wind")) IL2CPPChainloader.Instance.AddLoaded("com.dev.survivallog.windpower", typeof(WindPower.WindBoosts));
 var config = ConfigManager.Load(Path.Combine(AppContext.BaseDirectory, "game-data.json"));
 string Name(int id) => ConstantTextTools.GetLocalText(config.Get_Config_Talent(id)?.Name ?? "") ?? id.ToString();
-Reducer_Web_RogueSelect.Built += state => Console.WriteLine("cards: " + string.Join(" | ", Enumerable.Range(0, state.List.Count)
-    .Select(i => state.List[i]).Select(card => $"[{card.Slot}] {card.Id.Value} {Name(card.Id.Value)} ({card.Cost})"
+Reducer_Web_RogueSelect.Built += state => Console.WriteLine("cards: " + string.Join(" | ", state.List
+    .Select(card => $"[{card.Slot}] {card.Id.Value} {card.Name} ({card.Cost})"
         + (card.Bought.Value ? " bought" : "") + (card.Pinned.Value ? " pinned" : ""))));
 Ac_PopText_AddPopText.Shown += text => Console.WriteLine("popup: " + text);
 

@@ -9,7 +9,7 @@ using ObservableCollections;
 
 namespace ObservableCollections
 {
-    public sealed class ObservableList<T>
+    public sealed class ObservableList<T> : IEnumerable<T>
     {
         private readonly System.Collections.Generic.List<T> _items = new();
 
@@ -20,6 +20,10 @@ namespace ObservableCollections
         public void Add(T item) => _items.Add(item);
 
         public void Clear() => _items.Clear();
+
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -33,9 +37,10 @@ namespace GameCore.HotUpdate.ReduxUI
     }
 
     /// <summary>One card on the rewards screen.</summary>
-    public sealed class RogueSelectItem(int id, int slot, int cost, bool bought, bool pinned)
+    public sealed class RogueSelectItem(int id, int slot, string name, int cost, bool bought, bool pinned)
     {
         public Reactive<int> Id { get; } = new(id);
+        public string Name { get; } = name;
         public int Slot { get; } = slot;
         public int Cost { get; } = cost;
         public Reactive<bool> Bought { get; } = new(bought);
@@ -66,7 +71,8 @@ namespace GameCore.HotUpdate.ReduxUI
             for (var slot = 0; slot < state.CachedSurvivalPlanIds.Count; slot++)
             {
                 var id = state.CachedSurvivalPlanIds[slot];
-                state.List.Add(new RogueSelectItem(id, slot, config?.Get_Config_Talent(id)?.LvUpCost ?? 0,
+                var row = config?.Get_Config_Talent(id);
+                state.List.Add(new RogueSelectItem(id, slot, ConstantTextTools.GetLocalText(row?.Name ?? "") ?? id.ToString(), row?.LvUpCost ?? 0,
                     state.BuyedTalentIds.Contains(id), id == state.PinnedPlanId));
             }
             Built?.Invoke(state);

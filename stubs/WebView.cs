@@ -7,7 +7,6 @@
  */
 using System.Text.Json;
 using ExiledToolkit.Web;
-using GameCore.HotUpdate;
 using GameCore.HotUpdate.ReduxUI;
 using PuppeteerSharp;
 
@@ -75,10 +74,9 @@ namespace ExiledToolkit.Web
         /// <summary>The game draws its card list on the rewards screen.</summary>
         private void Draw(State_Web_RogueSelect state)
         {
-            var cards = Enumerable.Range(0, state.List.Count).Select(i => state.List[i]).Select(card => new
+            var cards = state.List.Select(card => new
             {
-                id = card.Id.Value, slot = card.Slot, cost = card.Cost, bought = card.Bought.Value, pinned = card.Pinned.Value,
-                name = ConstantTextTools.GetLocalText(Singletons.Get<ConfigManager>()?.Get_Config_Talent(card.Id.Value)?.Name ?? "") ?? card.Id.Value.ToString(),
+                id = card.Id.Value, slot = card.Slot, name = card.Name, cost = card.Cost, bought = card.Bought.Value, pinned = card.Pinned.Value,
             });
             Run("__game.draw(" + JsonSerializer.Serialize(cards) + ")", null);
         }

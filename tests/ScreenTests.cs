@@ -26,12 +26,10 @@ public sealed class ScreenTests : IDisposable
     private void Click(string message)
     {
         PageInbox.Post("slmod|morerewards|" + message);
-        ExiledToolkit.Web.WebUi.View = sent;
         UnityEngine.Frames.Step();
     }
 
-    private bool Pinned(int id) => Enumerable.Range(0, State_Web_RogueSelect.Current.List.Count)
-        .Select(i => State_Web_RogueSelect.Current.List[i]).Single(card => card.Id.Value == id).Pinned.Value;
+    private bool Pinned(int id) => State_Web_RogueSelect.Current.List.Single(card => card.Id.Value == id).Pinned.Value;
 
     [Fact]
     public void Lock_pins_with_the_game_then_holds_extra_locks_into_the_next_day_until_all_are_in_use()
