@@ -86,12 +86,29 @@ while (true)
                 Console.WriteLine(await view.Page.EvaluateFunctionAsync<string>(
                     "css => [...document.querySelectorAll(css)].map(node => node.innerText).join('\\n')", line[5..]));
                 break;
+            case "type" when view is not null:
+                // The longest words-first part of the line that names a field is the CSS; the rest is typed.
+                await view.Settled();
+                Console.WriteLine(await view.Page.EvaluateFunctionAsync<string>("""
+                    line => {
+                      for (let end = line.lastIndexOf(' '); end > 0; end = line.lastIndexOf(' ', end - 1)) {
+                        let field = null;
+                        try { field = document.querySelector(line.slice(0, end)); } catch { }
+                        if (!field) continue;
+                        field.value = line.slice(end + 1);
+                        for (const name of ['input', 'change']) field.dispatchEvent(new Event(name, { bubbles: true }));
+                        return 'typed into ' + line.slice(0, end);
+                      }
+                      return 'no field matches ' + line;
+                    }
+                    """, line[5..]));
+                break;
             case "shot" when view is not null:
                 await view.Settled();
                 await view.Page.ScreenshotAsync(words[1], new PuppeteerSharp.ScreenshotOptions { FullPage = true });
                 Console.WriteLine("saved " + words[1]);
                 break;
-            default: Console.WriteLine("commands: day, refresh, buy ID, pin ID SLOT, settle, set Section.Key VALUE, wait SECONDS, state, click CSS, text CSS, shot FILE.png, quit"); break;
+            default: Console.WriteLine("commands: day, refresh, buy ID, pin ID SLOT, settle, set Section.Key VALUE, wait SECONDS, state, click CSS, type CSS TEXT, text CSS, shot FILE.png, quit"); break;
         }
     }
     catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or KeyNotFoundException or PuppeteerSharp.PuppeteerException)

@@ -30,7 +30,7 @@
   }
 
   function decorate() {
-    document.querySelectorAll('#rewards .mr').forEach(node => node.remove());
+    document.querySelectorAll('#rewards .mr-card, #rewards .mr-tools').forEach(node => node.remove());
     drawnFor = window.__game.version;
     for (const card of document.querySelectorAll('#cards .card')) {
       const id = +card.dataset.id, slot = +card.dataset.slot;

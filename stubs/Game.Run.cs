@@ -245,7 +245,7 @@ namespace GameCore.HotUpdate.Battle.Logic
             Planning.Activate(talentId);
             if (_pinnedPlanId == talentId) _pinnedPlanId = 0;
             Screen.BuyedTalentIds.Add(talentId);
-            Reducer_Web_RogueSelect.BuildList(Screen);
+            Reducer_Web_RogueSelect.Dispatch(Screen);
             return true;
         }
 

@@ -60,8 +60,15 @@ namespace GameCore.HotUpdate.ReduxUI
 
     public static class Reducer_Web_RogueSelect
     {
-        /// <summary>Raised after each build, for the screen to draw the cards.</summary>
+        /// <summary>Raised after each build, hooks on it included, for the screen to draw the cards.</summary>
         public static event Action<State_Web_RogueSelect> Built;
+
+        /// <summary>The game's actions reach the list here: it is built, then drawn.</summary>
+        public static void Dispatch(State_Web_RogueSelect state)
+        {
+            BuildList(state);
+            Built?.Invoke(state);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void BuildList(State_Web_RogueSelect state)
@@ -75,7 +82,6 @@ namespace GameCore.HotUpdate.ReduxUI
                 state.List.Add(new RogueSelectItem(id, slot, ConstantTextTools.GetLocalText(row?.Name ?? "") ?? id.ToString(), row?.LvUpCost ?? 0,
                     state.BuyedTalentIds.Contains(id), id == state.PinnedPlanId));
             }
-            Built?.Invoke(state);
         }
     }
 
@@ -84,7 +90,7 @@ namespace GameCore.HotUpdate.ReduxUI
         public static void SendAction(int pinnedId)
         {
             State_Web_RogueSelect.Current.PinnedPlanId = pinnedId;
-            Reducer_Web_RogueSelect.BuildList(State_Web_RogueSelect.Current);
+            Reducer_Web_RogueSelect.Dispatch(State_Web_RogueSelect.Current);
         }
     }
 
@@ -93,7 +99,7 @@ namespace GameCore.HotUpdate.ReduxUI
         public static void SendAction(List<int> ids)
         {
             State_Web_RogueSelect.Current.CachedSurvivalPlanIds = ids;
-            Reducer_Web_RogueSelect.BuildList(State_Web_RogueSelect.Current);
+            Reducer_Web_RogueSelect.Dispatch(State_Web_RogueSelect.Current);
         }
     }
 
