@@ -87,7 +87,7 @@ while (true)
                     "css => [...document.querySelectorAll(css)].map(node => node.innerText).join('\\n')", line[5..]));
                 break;
             case "type" when view is not null:
-                // The longest words-first part of the line that names a field is the CSS; the rest is typed.
+                // The longest run of leading words that names an element is the CSS; the rest of the line is typed.
                 await view.Settled();
                 Console.WriteLine(await view.Page.EvaluateFunctionAsync<string>("""
                     line => {
