@@ -4,8 +4,10 @@
  * the native pointers of the six dictionaries to tell a reload from a file change. On a file
  * change it first runs the undo closures on the same tables; on a reload it drops them, because
  * they point at discarded rows. It then builds a plan through a GameTables view that hides the
- * rows this mod made, and writes rows, pools, days and texts. Each write also records an undo
- * closure and reports a claim with a matching take-back.
+ * rows this mod made, and writes rows, pools, days and texts. Each row, pool and day write also
+ * records an undo closure and reports a claim with a matching take-back. Texts go in under the
+ * mod's own keys and stay: undoing the fields that name them restores the game's text, and a made
+ * row, which outlives an undo, keeps its name.
  */
 using ExiledToolkit;
 using ExiledToolkit.Game;

@@ -122,9 +122,11 @@ public static class OfferPlan
     // game pin only counts while it is offered again, it may already travel in Extras
     private static IReadOnlyList<RewardLock> Locks(IReadOnlyList<int> gameOffer, OfferAsk ask)
     {
-        // Extras carrying the game pin's id are dropped, so that card is never locked twice.
-        var locks = ask.Extras.Where(extra => extra.Id != ask.GamePin).ToList();
-        if (ask.GamePin > 0 && gameOffer.Contains(ask.GamePin))
+        var pinned = ask.GamePin > 0 && gameOffer.Contains(ask.GamePin);
+        // While the game pin is added, Extras carrying its id are dropped, so that card is never
+        // locked twice; otherwise the Extra keeps it.
+        var locks = ask.Extras.Where(extra => !pinned || extra.Id != ask.GamePin).ToList();
+        if (pinned)
         {
             locks.Add(new RewardLock(ask.GamePin, ask.GamePinSlot));
         }
