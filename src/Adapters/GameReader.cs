@@ -57,7 +57,7 @@ internal static class GameReader
         // Maps each reward level ID to the pools it appears in, and fills poolIds with every pool
         // that has an ID list, in table order.
         var pools   = PoolsOf(config, out var poolIds);
-        var effects2 = Templates(effects, isMade);   // its events, leaving out ours
+        var templates = Templates(effects, isMade);   // its events, leaving out ours
         // Closes over the lookups so a chain's rows can be mapped with levels.Select(level).
         var level   = (Config_Talent row) => Level(row, buffs, effects, english, chinese, pools);
         // Every ID that is some other level's successor. These are later levels, never chain
@@ -90,7 +90,7 @@ internal static class GameReader
                 levels.Select(level).ToList()));
         }
         // Item icons, characters, days and pool sizes are read whole, without the isMade filter.
-        return new GameSnapshot(result, effects2, ItemIcons(config), poolIds, Characters(config, english, chinese),
+        return new GameSnapshot(result, templates, ItemIcons(config), poolIds, Characters(config, english, chinese),
             Days(config._Config_DailyRandom_Dict), PoolSizes(config));
     }
 

@@ -34,14 +34,13 @@ namespace MoreRewards.Adapters
 
         public static void Apply(PatchKit hooks, Action<string> log)
         {
-            var class_ = typeof(SurvivalPlanningComponent);
             _log = log;
             _hooks = hooks;
-            hooks.Patch(typeof(OfferPatch), class_, "GetRandomSurvivalPlanIds", DayParameters,
+            hooks.Patch(typeof(OfferPatch), typeof(SurvivalPlanningComponent), "GetRandomSurvivalPlanIds", DayParameters,
                 null, "ShapeDay", null,
                 "hooked the end-of-day rewards",
                 "the end of the day keeps the game's 3 rewards, with no extra locks and nothing kept away");
-            hooks.Patch(typeof(OfferPatch), class_, "GetRandomSurvivalPlanIds", RefreshParameters,
+            hooks.Patch(typeof(OfferPatch), typeof(SurvivalPlanningComponent), "GetRandomSurvivalPlanIds", RefreshParameters,
                 null, "ShapeRefresh", null,
                 "hooked the rewards refresh",
                 "a refresh keeps the game's 3 rewards, with no extra locks and nothing kept away");
@@ -109,7 +108,7 @@ namespace MoreRewards.Adapters
             {
                 if (!LiveScreen.IsOn || __instance == null || __result == null) return;
                 LiveScreen.NewDay();
-                RewardDraw draw = (@group, offered) => First(__instance.GetRandomIdsFromGroup(@group, 1, day, ToGame(offered), cooldownIds));
+                RewardDraw draw = (group, offered) => First(__instance.GetRandomIdsFromGroup(group, 1, day, ToGame(offered), cooldownIds));
                 var gameOffer = FromGame(__result);
                 Replace(__result, gameOffer,
                     OfferPlan.Day(gameOffer, Ask(__instance, day, pinnedId, pinnedSlot), DayGroups(day), draw),
@@ -129,8 +128,8 @@ namespace MoreRewards.Adapters
             try
             {
                 if (!LiveScreen.IsOn || __instance == null || __result == null) return;
-                RewardDraw avoid = (@group, offered) => First(__instance.GetRandomIdsFromGroup(@group, 1, day, displayedIds, buyedIds, ToGame(offered), cooldownIds));
-                RewardDraw any = (@group, offered) => First(__instance.GetRandomIdsFromGroup(@group, 1, day, null, buyedIds, ToGame(offered), cooldownIds));
+                RewardDraw avoid = (group, offered) => First(__instance.GetRandomIdsFromGroup(group, 1, day, displayedIds, buyedIds, ToGame(offered), cooldownIds));
+                RewardDraw any = (group, offered) => First(__instance.GetRandomIdsFromGroup(group, 1, day, null, buyedIds, ToGame(offered), cooldownIds));
                 var gameOffer = FromGame(__result);
                 var ask = Ask(__instance, day, pinnedId, pinnedSlot);
                 var offer = OfferPlan.Refresh(gameOffer, ask, DayGroups(day), avoid, any);
@@ -158,9 +157,9 @@ namespace MoreRewards.Adapters
             // The very list the game is handed, so it shows exactly what the player sees.
             result.Clear();
             foreach (var id in offer) result.Add(id);
-            int short_ = LiveScreen.Settings.OptionCount - offer.Count;
+            int missing = LiveScreen.Settings.OptionCount - offer.Count;
             _log($"{when}: the game offered {gameOffer.Count}, now {offer.Count}" +
-                 (short_ > 0 ? $" ({short_} short, the day had no more to give)" : ""));
+                 (missing > 0 ? $" ({missing} short, the day had no more to give)" : ""));
         }
     }
 }

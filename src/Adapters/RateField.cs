@@ -36,11 +36,10 @@ namespace MoreRewards.Adapters
             if (scaling <= 0f) return;
 
             var previous = rate.StrengtheningValue;
-            var write = _keeper.Next(rate.BaseValue, previous, scaling);
-            if (write is not { } done) return;
+            if (_keeper.Next(rate.BaseValue, previous, scaling) is not { } write) return;
             attribute.SetStrengtheningValue_Float(GameAttrNames.Attr_Rate_Coin,
-                InterestRate.GameValue(done.Strengthening, scaling));
-            Report(done, scaling);
+                InterestRate.GameValue(write.Strengthening, scaling));
+            Report(write, scaling);
         }
 
         private void Report(RateWrite write, float scaling)

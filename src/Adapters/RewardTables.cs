@@ -323,13 +323,13 @@ internal sealed class RewardTables
         // Every existing id is kept in order; only a matching id gets the new weight.
         for (int i = 0; i < oldIds.Count; i++)
         {
-            bool is_target = oldIds[i] == edit.Reward;
+            bool isTarget = oldIds[i] == edit.Reward;
             ids.Add(oldIds[i]);
             // A weight list shorter than the id list gives the missing entries weight 1. Ids [7,9]
             // with weights [4] and reward 9, weight 2 give weights [4,2]. Reward 11 gives ids
             // [7,9,11] with weights [4,1,2].
-            weights.Add(is_target ? edit.Weight : i < oldWeights.Count ? oldWeights[i] : 1);
-            found |= is_target;
+            weights.Add(isTarget ? edit.Weight : i < oldWeights.Count ? oldWeights[i] : 1);
+            found |= isTarget;
         }
         // Not present: the reward is appended with its weight.
         if (!found)
@@ -500,9 +500,9 @@ internal sealed class RewardTables
         public int RewardBuff(int id) => Talent(id)?._BuffID_k__BackingField ?? 0;
         public int RewardCondition(int id)
         {
-            int id2 = Talent(id)?._ConditionSetId_k__BackingField ?? 0;
+            int conditionId = Talent(id)?._ConditionSetId_k__BackingField ?? 0;
             // Gives 0 when the row names no condition or a condition id that is absent.
-            return id2 != 0 && _conditions.ContainsKey(id2) ? id2 : 0;
+            return conditionId != 0 && _conditions.ContainsKey(conditionId) ? conditionId : 0;
         }
 
         /// <summary>The lowest id of a game effect that runs the given script.</summary>

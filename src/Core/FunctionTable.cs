@@ -14,6 +14,7 @@ public static class FunctionTable
 {
     private const int EntrySize = 12;
     private const int ChainInfo = 0x4;
+    private const int HeaderSize = 4;
     private const int Indirect = 0x1;
     private const int MostChainLinks = 32;
 
@@ -92,7 +93,7 @@ public static class FunctionTable
         for (var link = 0; link < MostChainLinks; link++)
         {
             if ((current.Unwind & Indirect) != 0 ||
-                module.Read(current.Unwind, ChainInfo) is not { } header)
+                module.Read(current.Unwind, HeaderSize) is not { } header)
             {
                 return null;
             }
@@ -105,7 +106,7 @@ public static class FunctionTable
             // The code count in header[2] is rounded up to even, and the parent entry follows the
             // codes at Unwind + 4 + codes * 2, so 3 codes put it at Unwind + 12.
             var codes = header[2] + 1 & ~1;
-            if (module.Read(current.Unwind + ChainInfo + codes * 2L, EntrySize) is not { } back)
+            if (module.Read(current.Unwind + HeaderSize + codes * 2L, EntrySize) is not { } back)
             {
                 return null;
             }

@@ -98,8 +98,8 @@ public static class InterestCap
 
         var copy     = code.ToArray();
         var cap      = copy[CompareCapAt];
-        var reserved = BinaryPrimitives.ReadInt32LittleEndian(copy.AsSpan(MoveCapAt));
-        if (cap is < 1 or > MostCap || reserved != cap)
+        var moved    = BinaryPrimitives.ReadInt32LittleEndian(copy.AsSpan(MoveCapAt));
+        if (cap is < 1 or > MostCap || moved != cap)
         {
             return null;
         }

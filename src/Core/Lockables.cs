@@ -91,28 +91,28 @@ public static class OfferFill
                              IReadOnlyList<int> rotation, RewardDraw draw)
     {
         var stopped = new HashSet<int>();
-        var cycles  = rotation.Distinct().Count();
+        var groupCount = rotation.Distinct().Count();
 
         // A group stops after its first null or repeated draw, and filling ends at the target or
         // once every distinct group has stopped. Example: with target 4, two ids shown and
         // rotation A, A, B, A draws 7, then draws 7 again and stops, and B draws 9, which reaches
         // four. An empty rotation gives no steps.
-        for (var step = 0; shown.Count < target && stopped.Count < cycles; step++)
+        for (var step = 0; shown.Count < target && stopped.Count < groupCount; step++)
         {
-            var cycle = rotation[step % rotation.Count];
-            if (stopped.Contains(cycle))
+            var group = rotation[step % rotation.Count];
+            if (stopped.Contains(group))
             {
                 continue;
             }
 
-            if (draw(cycle, shown) is { } reward && !shown.Contains(reward))
+            if (draw(group, shown) is { } reward && !shown.Contains(reward))
             {
                 shown.Add(reward);
                 added.Add(reward);
             }
             else
             {
-                stopped.Add(cycle);
+                stopped.Add(group);
             }
         }
     }

@@ -102,13 +102,13 @@ public static class OfferPlan
             return shown;
         }
         // what's already on screen counts, never a duplicate in one offer
-        var repeat = Wanted(draw, Ids(Locks(current, ask)), ask.IsUnwanted);
+        var redraw = Wanted(draw, Ids(Locks(current, ask)), ask.IsUnwanted);
         var order = groups.Where(group => group.Amount > 0).Select(group => group.Id).Distinct().ToList(); // duplicates don't help
         for (var offset = 0; offset < order.Count; offset++) // try each group in turn, starting at the slot's
         {
             // The start group is the slot modulo the group count, so with 3 groups slot 4 tries
             // groups 1, 2, then 0. The first non-null pick goes back into the same slot.
-            if (repeat(order[(slot + offset) % order.Count], held) is int redrawn)
+            if (redraw(order[(slot + offset) % order.Count], held) is int redrawn)
             {
                 shown.Insert(slot, redrawn);
                 break;
