@@ -47,11 +47,11 @@ internal sealed class ScreenConfig
         _optionCount = optionCount;
         // AcceptableValueRange only keeps this within 1 to 19; this class does not compare it with
         // the option count.
-        _maxLocked = config.Bind("Locks", "MaxLocked", 1,
+        _maxLocked = config.Bind("Locks", "MaxLocked", ScreenSettings.GameMaxLocked,
             new ConfigDescription(
                 "How many rewards you can lock at once, so they stay on the screen after a refresh and are still there the next day. 1 is the game's number. It can go up to 1 less than OptionCount, so a refresh always has a card to change.\n" +
                 "可同时锁定的生存规划数量，锁定的规划在刷新后和第二天仍会保留。1 是游戏原本的数量。最多可设为 OptionCount 减 1，保证每次刷新至少有一张卡会变。",
-                new AcceptableValueRange<int>(1, 19), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(ScreenSettings.GameMaxLocked, RunBook.MostLocks), Shown, "ModManager.WorldRule"));
         _noRepeatOnRefresh = config.Bind("Cards", "NoRepeatOnRefresh", false,
             new ConfigDescription(
                 "true makes a refresh show only rewards you have not seen yet that day. Once the day runs out of new ones, a refresh shows fewer cards.\n" +
@@ -67,7 +67,7 @@ internal sealed class ScreenConfig
         _banCost = config.Bind("Cards", "BanCost", 2,
             new ConfigDescription(
                 "How many survival points a ban costs. 0 makes it free.\n每次禁用花费的生存点。0 表示免费。",
-                new AcceptableValueRange<int>(0, 99), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostBanCost), Shown, "ModManager.WorldRule"));
         _banWholeLine = config.Bind("Cards", "BanWholeLine", false,
             new ConfigDescription(
                 "true makes a ban also ban every level of the same reward (for example all levels of one recipe line).\n" +
@@ -79,7 +79,7 @@ internal sealed class ScreenConfig
             new ConfigDescription(
                 "How much of what a ban cost, in percent, you get back when you remove it from the 「Bans」 list. Points round down.\n" +
                 "在「禁用列表」中解除禁用时退还禁用花费的百分比。生存点向下取整。",
-                new AcceptableValueRange<int>(0, 100), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostUnbanRefund), Shown, "ModManager.WorldRule"));
         // Unlike the other Cards entries, Labels carries only the Shown tag and no
         // ModManager.WorldRule tag; ShopUnavailable below is the same.
         _labels = config.Bind("Cards", "Labels", true,
@@ -104,12 +104,12 @@ internal sealed class ScreenConfig
         _shopMarkup = config.Bind("Shop", "ShopMarkup", 25,
             new ConfigDescription(
                 "How much more, in percent, a reward costs in the shop than on a card. Prices round up.\n商店价格比卡片价格高出的百分比。价格向上取整。",
-                new AcceptableValueRange<int>(0, 200), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopMarkup), ShopShown, "ModManager.WorldRule"));
         _shopIncrease = config.Bind("Shop", "ShopIncrease", 15,
             new ConfigDescription(
                 "How much more, in percent of the card price, each shop purchase adds to every shop price until the prices reset.\n" +
                 "每次在商店购买后，所有商店价格再增加的百分比（按卡片价格计），直到价格重置。",
-                new AcceptableValueRange<int>(0, 100), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopIncrease), ShopShown, "ModManager.WorldRule"));
         _shopReset = config.Bind("Shop", "ShopReset", ShopReset.Day,
             new ConfigDescription(
                 "When shop prices drop back after your purchases have raised them: every Day, every Week (7 days), or Never.\n" +
@@ -117,7 +117,7 @@ internal sealed class ScreenConfig
         _shopPerDay = config.Bind("Shop", "ShopPerDay", 2,
             new ConfigDescription(
                 "How many shop purchases you can make in a day. 0 is no limit.\n每天可在商店购买的次数。0 表示不限。",
-                new AcceptableValueRange<int>(0, 99), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopPerDay), ShopShown, "ModManager.WorldRule"));
         _shopLocked = config.Bind("Shop", "ShopLocked", true,
             new ConfigDescription(
                 "true lets you buy a reward in the shop before you have the reward it needs, at double the price.\n" +

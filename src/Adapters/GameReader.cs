@@ -45,7 +45,7 @@ internal static class GameReader
         // null, of another type or made by this mod never enter it.
         var rewards    = new Dictionary<int, Config_Talent>(); // Type == 2
         foreach (var row in config._Config_Talent_Dict.Values)
-            if (row is not null && row._Type_k__BackingField == 2 && !isMade(Table.Reward, row._ID_k__BackingField))
+            if (row is not null && row._Type_k__BackingField == RewardCatalog.PlanType && !isMade(Table.Reward, row._ID_k__BackingField))
                 rewards[row._ID_k__BackingField] = row;      // one this mod did not make
 
         // Returns 0 when there is no next level. For example, rows 100 and 101 with 101's
@@ -71,7 +71,7 @@ internal static class GameReader
             var next   = id;
             // A chain stops at its end or after 10 levels. An 11th level is still in tiers, so it
             // is dropped rather than starting a chain of its own.
-            while (next != 0 && levels.Count < 10)
+            while (next != 0 && levels.Count < RewardEntry.MaxLevels)
             {
                 levels.Add(rewards[next]);                   // the whole of its chain, this one the weakest
                 next = Next(next);

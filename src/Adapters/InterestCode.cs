@@ -82,9 +82,9 @@ internal static partial class InterestCode
             // only made for bytes that were actually written.
             Write(_code, patched, log);
             Claim(cap);
-            log(cap == 10
+            log(cap == InterestCap.GameCap
                 ? $"interest is back to the game's cap of {cap}"
-                : $"interest is now up to {cap} survival points a day (the game's cap is {10})");
+                : $"interest is now up to {cap} survival points a day (the game's cap is {InterestCap.GameCap})");
             return true;
         }
         catch (Exception ex)
@@ -102,7 +102,7 @@ internal static partial class InterestCode
         const string method = nameof(SurvivalResultsManager.SettleDailySurvivalPoints);
         // Returning to 10 releases the claim. Any other cap claims InterestCap.GameCode.Count
         // bytes at _offset.
-        if (cap == 10)
+        if (cap == InterestCap.GameCap)
             Claims.RestoredBytes("com.dev.survivallog.morerewards", typeof(SurvivalResultsManager), method, _offset);
         else
             Claims.ChangedBytes("com.dev.survivallog.morerewards", typeof(SurvivalResultsManager), method, _offset, InterestCap.GameCode.Count);
@@ -129,7 +129,7 @@ internal static partial class InterestCode
     /// </summary>
     private static int? MethodLength(nint module, nint method)
     {
-        var headers = Read(module, 4096);   // the headers sit in the module's first page
+        var headers = Read(module, PeHeader.PageSize);   // the headers sit in the module's first page
         // Null when the headers yield no image size or no exception table.
         if (PeHeader.SizeOfImage(headers) is not int size || PeHeader.ExceptionTableOf(headers) is not ExceptionTable table)
             return null;

@@ -447,7 +447,7 @@ internal sealed class RewardTables
             _made = made;
         }
 
-        public bool IsReward(int id) => Talent(id)?._Type_k__BackingField == 2;
+        public bool IsReward(int id) => Talent(id)?._Type_k__BackingField == RewardCatalog.PlanType;
         public bool HasTalent(int id) => Talent(id) is not null;
         /// <summary>
         /// A made id counts as absent even when the dictionary holds it.

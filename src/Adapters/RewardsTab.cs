@@ -85,7 +85,7 @@ internal sealed class RewardsTab
             _log($"rewards tab: could not read the rewards file: {ex.Message}");
         }
         // Uses the live screen's option count while it is on, otherwise 3.
-        var live = LiveScreen.IsOn ? LiveScreen.Settings.OptionCount : 3;
+        var live = LiveScreen.IsOn ? LiveScreen.Settings.OptionCount : RewardSettings.GameOptionCount;
         _page.Run(RewardsPage.DataCall(_tables.Game, file, _tables.Problems, _builtIn(), live));
     }
 

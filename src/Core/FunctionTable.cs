@@ -120,7 +120,7 @@ public static class FunctionTable
 
     private static Entry? EntryAt(Module module, ExceptionTable table, int index)
     {
-        if (module.Read(table.Rva + index * 12L, EntrySize) is not { } bytes)
+        if (module.Read(table.Rva + index * (long)EntrySize, EntrySize) is not { } bytes)
         {
             return null;
         }

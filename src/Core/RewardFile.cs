@@ -192,7 +192,7 @@ public sealed record RewardFile(
 			.Select((give, i) => ReadGive(give, $"give {i + 1}"))
 			.ToList();
 		// An array of 11 well-formed gives throws here and the reward is skipped; 10 is accepted.
-		if (grants.Count > 10) throw new FormatException($"it has {grants.Count} gives; the most is {10}");
+		if (grants.Count > RewardEntry.MaxGives) throw new FormatException($"it has {grants.Count} gives; the most is {RewardEntry.MaxGives}");
 		return grants;
 	}
 
@@ -248,8 +248,8 @@ public sealed record RewardFile(
 		}
 
 		// Checked after reading, so "levels": [] is refused rather than taken as no levels.
-		if (levels.Count is > 10 or 0)
-			throw new FormatException($"it needs 1 to {10} levels, not {levels.Count}");
+		if (levels.Count is > RewardEntry.MaxLevels or 0)
+			throw new FormatException($"it needs 1 to {RewardEntry.MaxLevels} levels, not {levels.Count}");
 
 		return levels;
 	}

@@ -377,7 +377,7 @@ public sealed record RewardPlan(
             List<int> chain = [];
             // The walk stops at id 0, at an id that is not a reward, or after ten ids, whatever
             // NextTier returns.
-            for (int id = first; id != 0 && _tables.IsReward(id) && chain.Count < 10; id = _tables.NextTier(id))
+            for (int id = first; id != 0 && _tables.IsReward(id) && chain.Count < RewardEntry.MaxLevels; id = _tables.NextTier(id))
                 chain.Add(id);
             return chain;
         }

@@ -50,7 +50,7 @@ public sealed record ScreenSettings
     {
         // Perks can only add cards, and the total stays capped at 20. For example, 5 cards plus 3
         // gives 8.
-        var optionCount = System.Math.Min(OptionCount + System.Math.Max(perks.MoreCards, 0), 20);
+        var optionCount = System.Math.Min(OptionCount + System.Math.Max(perks.MoreCards, 0), RewardSettings.MostOptions);
         return this with
         {
             OptionCount = optionCount,
@@ -68,7 +68,7 @@ public sealed record ScreenSettings
     {
         // Because at least 3 cards are offered, optionCount - 1 is always at least 2, so the next
         // clamp's range is never empty.
-        var optionCount = System.Math.Clamp(input.OptionCount, 3, 20);
+        var optionCount = System.Math.Clamp(input.OptionCount, RewardSettings.GameOptionCount, RewardSettings.MostOptions);
         return new ScreenSettings
         {
             OptionCount = optionCount,

@@ -18,8 +18,8 @@ public sealed record ScreenInput
     /// Only the option count (3) and the lock limit (1) have defaults; every other setting starts
     /// at zero or false unless an initializer sets it.
     /// </summary>
-    public int OptionCount { get; init; } = 3;
-    public int MaxLocked { get; init; } = 1;
+    public int OptionCount { get; init; } = RewardSettings.GameOptionCount;
+    public int MaxLocked { get; init; } = ScreenSettings.GameMaxLocked;
     public bool NoRepeatOnRefresh { get; init; }
     public bool BanButton { get; init; }
     public int BanCost { get; init; }
