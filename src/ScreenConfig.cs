@@ -8,6 +8,7 @@
  * Read is called again.
  */
 using BepInEx.Configuration;
+using MoreRewards.Adapters;
 using MoreRewards.Core;
 
 namespace MoreRewards;
@@ -51,35 +52,35 @@ internal sealed class ScreenConfig
             new ConfigDescription(
                 "How many rewards you can lock at once, so they stay on the screen after a refresh and are still there the next day. 1 is the game's number. It can go up to 1 less than OptionCount, so a refresh always has a card to change.\n" +
                 "可同时锁定的生存规划数量，锁定的规划在刷新后和第二天仍会保留。1 是游戏原本的数量。最多可设为 OptionCount 减 1，保证每次刷新至少有一张卡会变。",
-                new AcceptableValueRange<int>(ScreenSettings.GameMaxLocked, RunBook.MostLocks), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(ScreenSettings.GameMaxLocked, RunBook.MostLocks), Shown, WorldRule.Tag));
         _noRepeatOnRefresh = config.Bind("Cards", "NoRepeatOnRefresh", false,
             new ConfigDescription(
                 "true makes a refresh show only rewards you have not seen yet that day. Once the day runs out of new ones, a refresh shows fewer cards.\n" +
                 "设为 true 时，刷新只会给出当天还没出现过的生存规划。没出现过的用完后，刷新给出的卡会变少。", null,
-                Shown, "ModManager.WorldRule"));
+                Shown, WorldRule.Tag));
         _banButton = config.Bind("Cards", "BanButton", true,
             new ConfigDescription(
                 "Adds a 「Ban」 button to each card. A banned reward is swapped for another and never comes back for the rest of the run.\n" +
                 "在每张卡上加一个「禁用」按钮。被禁用的生存规划会换成另一张，本局剩余时间内不会再出现。", null,
-                Shown, "ModManager.WorldRule"));
+                Shown, WorldRule.Tag));
         // The 0 to 99 range keeps the cost non-negative; BanRefund.Of falls back to this cost when
         // a ban has no paid amount of its own.
         _banCost = config.Bind("Cards", "BanCost", 2,
             new ConfigDescription(
                 "How many survival points a ban costs. 0 makes it free.\n每次禁用花费的生存点。0 表示免费。",
-                new AcceptableValueRange<int>(0, ScreenSettings.MostBanCost), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostBanCost), Shown, WorldRule.Tag));
         _banWholeLine = config.Bind("Cards", "BanWholeLine", false,
             new ConfigDescription(
                 "true makes a ban also ban every level of the same reward (for example all levels of one recipe line).\n" +
                 "设为 true 时，禁用一张卡也会禁用同一系列的所有等级（例如同一配方线的全部等级）。", null,
-                Shown, "ModManager.WorldRule"));
+                Shown, WorldRule.Tag));
         // The percent feeds BanRefund.Of, which multiplies the paid cost by it and divides by 100
         // in integer arithmetic: a ban paid at 3 points with 50 gives back 3 * 50 / 100 = 1 point.
         _unbanRefund = config.Bind("Cards", "UnbanRefund", 50,
             new ConfigDescription(
                 "How much of what a ban cost, in percent, you get back when you remove it from the 「Bans」 list. Points round down.\n" +
                 "在「禁用列表」中解除禁用时退还禁用花费的百分比。生存点向下取整。",
-                new AcceptableValueRange<int>(0, ScreenSettings.MostUnbanRefund), Shown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostUnbanRefund), Shown, WorldRule.Tag));
         // Unlike the other Cards entries, Labels carries only the Shown tag and no
         // ModManager.WorldRule tag; ShopUnavailable below is the same.
         _labels = config.Bind("Cards", "Labels", true,
@@ -92,7 +93,7 @@ internal sealed class ScreenConfig
             new ConfigDescription(
                 "Adds a 「Shop」 button to the rewards screen: a searchable list of every reward you can get, bought with survival points at a higher price than a card.\n" +
                 "在生存规划界面加一个「商店」按钮：可搜索所有能获得的生存规划，用生存点购买，价格比卡片更高。", null,
-                Shown, "ModManager.WorldRule"));
+                Shown, WorldRule.Tag));
         // Stored as the ShopUnavailable enum, but Read reduces it to a single flag that is true
         // only for Hide, so Grey and any other value read as showing.
         _shopUnavailable = config.Bind("Shop", "ShopUnavailable", ShopUnavailable.Grey,
@@ -104,24 +105,24 @@ internal sealed class ScreenConfig
         _shopMarkup = config.Bind("Shop", "ShopMarkup", 25,
             new ConfigDescription(
                 "How much more, in percent, a reward costs in the shop than on a card. Prices round up.\n商店价格比卡片价格高出的百分比。价格向上取整。",
-                new AcceptableValueRange<int>(0, ScreenSettings.MostShopMarkup), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopMarkup), ShopShown, WorldRule.Tag));
         _shopIncrease = config.Bind("Shop", "ShopIncrease", 15,
             new ConfigDescription(
                 "How much more, in percent of the card price, each shop purchase adds to every shop price until the prices reset.\n" +
                 "每次在商店购买后，所有商店价格再增加的百分比（按卡片价格计），直到价格重置。",
-                new AcceptableValueRange<int>(0, ScreenSettings.MostShopIncrease), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopIncrease), ShopShown, WorldRule.Tag));
         _shopReset = config.Bind("Shop", "ShopReset", ShopReset.Day,
             new ConfigDescription(
                 "When shop prices drop back after your purchases have raised them: every Day, every Week (7 days), or Never.\n" +
-                "购买后上涨的商店价格何时恢复：Day 每天，Week 每 7 天，Never 从不。", null, ShopShown, "ModManager.WorldRule"));
+                "购买后上涨的商店价格何时恢复：Day 每天，Week 每 7 天，Never 从不。", null, ShopShown, WorldRule.Tag));
         _shopPerDay = config.Bind("Shop", "ShopPerDay", 2,
             new ConfigDescription(
                 "How many shop purchases you can make in a day. 0 is no limit.\n每天可在商店购买的次数。0 表示不限。",
-                new AcceptableValueRange<int>(0, ScreenSettings.MostShopPerDay), ShopShown, "ModManager.WorldRule"));
+                new AcceptableValueRange<int>(0, ScreenSettings.MostShopPerDay), ShopShown, WorldRule.Tag));
         _shopLocked = config.Bind("Shop", "ShopLocked", true,
             new ConfigDescription(
                 "true lets you buy a reward in the shop before you have the reward it needs, at double the price.\n" +
-                "设为 true 时，还没获得前置规划也能在商店购买，价格翻倍。", null, ShopShown, "ModManager.WorldRule"));
+                "设为 true 时，还没获得前置规划也能在商店购买，价格翻倍。", null, ShopShown, WorldRule.Tag));
     }
 
     /// <summary>

@@ -92,10 +92,10 @@ internal sealed class CostField
         // Writing back the game's own cost is recorded as a put-back, not as a claim.
         if (write.Cost == write.GameCost)
         {
-            Claims.PutBack("com.dev.survivallog.morerewards", "Config_GlobalSetting", key, field);
+            Claims.PutBack(Plugin.Guid, "Config_GlobalSetting", key, field);
             return;
         }
-        Claims.Wrote("com.dev.survivallog.morerewards", "Config_GlobalSetting", key, field, write.Cost);
+        Claims.Wrote(Plugin.Guid, "Config_GlobalSetting", key, field, write.Cost);
     }
 
     // The game's value, once its table is loaded.

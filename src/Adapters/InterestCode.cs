@@ -103,9 +103,9 @@ internal static partial class InterestCode
         // Returning to 10 releases the claim. Any other cap claims InterestCap.GameCode.Count
         // bytes at _offset.
         if (cap == InterestCap.GameCap)
-            Claims.RestoredBytes("com.dev.survivallog.morerewards", typeof(SurvivalResultsManager), method, _offset);
+            Claims.RestoredBytes(Plugin.Guid, typeof(SurvivalResultsManager), method, _offset);
         else
-            Claims.ChangedBytes("com.dev.survivallog.morerewards", typeof(SurvivalResultsManager), method, _offset, InterestCap.GameCode.Count);
+            Claims.ChangedBytes(Plugin.Guid, typeof(SurvivalResultsManager), method, _offset, InterestCap.GameCode.Count);
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ internal static partial class InterestCode
         // Exactly one matching static pointer field must exist; none, or several, gives zero.
         var fields = typeof(SurvivalResultsManager).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
             .Where(field => field.FieldType == typeof(nint)
-                         && field.Name.StartsWith("NativeMethodInfoPtr_SettleDailySurvivalPoints_", StringComparison.Ordinal))
+                         && field.Name.StartsWith(InterestCap.MethodInfoField, StringComparison.Ordinal))
             .ToList();
         // The field points at the method's info, whose first pointer-sized value is read as the
         // address of its native code.

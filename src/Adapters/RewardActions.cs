@@ -44,7 +44,7 @@ internal sealed class RewardActions
     /// Only page messages starting with this prefix reach the inbox; PageCommands.Read turns each
     /// one into a command or skips it.
     /// </summary>
-    private readonly PageMailbox _inbox = PageInbox.Listen("slmod|morerewards|");
+    private readonly PageMailbox _inbox = PageInbox.Listen(PageCommands.Prefix);
     /// <summary>
     /// Cached after the first IsScreenOpen call so the Il2Cpp type lookup is done once for all
     /// instances.

@@ -242,10 +242,10 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
         var buff = Buff(talent);
         var effect = buff is not null ? Effect(buff) : null;
         // When there is no effect, the default type name is used and no fields are inspected.
-        var typeName = effect?.ConfigName ?? "Buff/Buff_Default";
+        var typeName = effect?.ConfigName ?? RewardKind.DefaultScript;
         // Fields are gathered only for the default type. Every other type is categorised by its
         // name alone.
-        var set = typeName == "Buff/Buff_Default" && effect is not null ? SetFields(effect) : [];
+        var set = typeName == RewardKind.DefaultScript && effect is not null ? SetFields(effect) : [];
         var category = RewardKind.Category(typeName, set);
         return (category, RewardKind.Life(category, buff?.BuffDuring));
     }

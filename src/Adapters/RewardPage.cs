@@ -133,7 +133,7 @@ internal sealed class RewardPage
     /// Takes the page out again: the next open asks first, so a mod that is
     /// updated against the page left behind by an old one still gets its
     /// script.
-    public void Off() => Send("window.__slmorerewards && window.__slmorerewards.off()");
+    public void Off() => Send(PageData.OffCall);
 
     private bool Run(string javaScript, bool keepsReply)
     {

@@ -186,7 +186,7 @@ internal sealed class RewardTables
         TakeBack();
         // The new tables do not hold the made rows, so the registry is told they are removed.
         foreach (var (table, id) in _made)
-            Claims.RemovedRows("com.dev.survivallog.morerewards", ClassOf(table), new[] { id });
+            Claims.RemovedRows(Plugin.Guid, ClassOf(table), new[] { id });
         _made.Clear();
     }
 
@@ -236,7 +236,7 @@ internal sealed class RewardTables
         // A new id is reported as an added row. A replaced row is reported field by field through
         // ReportWholeRow.
         if (replaced is null)
-            Claims.AddedRows("com.dev.survivallog.morerewards", ClassOf(edit.Table), new[] { edit.Id });
+            Claims.AddedRows(Plugin.Guid, ClassOf(edit.Table), new[] { edit.Id });
         else
             ReportWholeRow(row!, edit);
         return problem;
@@ -275,8 +275,8 @@ internal sealed class RewardTables
     private void ReportWrite(object row, RowEdit edit, string field)
     {
         var table = ClassOf(edit.Table);
-        Claims.Wrote("com.dev.survivallog.morerewards", table, edit.Id, field, RowFields.Reported(row, field));
-        _takeBack.Add(() => Claims.PutBack("com.dev.survivallog.morerewards", table, edit.Id, field));
+        Claims.Wrote(Plugin.Guid, table, edit.Id, field, RowFields.Reported(row, field));
+        _takeBack.Add(() => Claims.PutBack(Plugin.Guid, table, edit.Id, field));
     }
 
     private void Day(Config_DailyRandom day, DayEdit edit)
@@ -303,12 +303,12 @@ internal sealed class RewardTables
     private void ReportDay(DayEdit edit)
     {
         // Lists are reported comma-joined, e.g. pools [3, 5] become "3,5".
-        Claims.Wrote("com.dev.survivallog.morerewards", "Config_DailyRandom", edit.Day, "RandomPlanID", string.Join(",", edit.Pools));
-        Claims.Wrote("com.dev.survivallog.morerewards", "Config_DailyRandom", edit.Day, "RandomAmount", string.Join(",", edit.Amounts));
+        Claims.Wrote(Plugin.Guid, "Config_DailyRandom", edit.Day, "RandomPlanID", string.Join(",", edit.Pools));
+        Claims.Wrote(Plugin.Guid, "Config_DailyRandom", edit.Day, "RandomAmount", string.Join(",", edit.Amounts));
         _takeBack.Add(() =>
         {
-            Claims.PutBack("com.dev.survivallog.morerewards", "Config_DailyRandom", edit.Day, "RandomPlanID");
-            Claims.PutBack("com.dev.survivallog.morerewards", "Config_DailyRandom", edit.Day, "RandomAmount");
+            Claims.PutBack(Plugin.Guid, "Config_DailyRandom", edit.Day, "RandomPlanID");
+            Claims.PutBack(Plugin.Guid, "Config_DailyRandom", edit.Day, "RandomAmount");
         });
     }
 
@@ -352,12 +352,12 @@ internal sealed class RewardTables
         foreach (var grouped in edits.GroupBy(edit => edit.Pool))
         {
             int pool = grouped.Key;
-            Claims.AddedTo("com.dev.survivallog.morerewards", "Config_RandomGroup", pool, "IdList", grouped.Select(edit => edit.Reward));
-            Claims.AddedTo("com.dev.survivallog.morerewards", "Config_RandomGroup", pool, "CountList", grouped.Select(edit => edit.Weight));
+            Claims.AddedTo(Plugin.Guid, "Config_RandomGroup", pool, "IdList", grouped.Select(edit => edit.Reward));
+            Claims.AddedTo(Plugin.Guid, "Config_RandomGroup", pool, "CountList", grouped.Select(edit => edit.Weight));
             _takeBack.Add(() =>
             {
-                Claims.TookOut("com.dev.survivallog.morerewards", "Config_RandomGroup", pool, "IdList");
-                Claims.TookOut("com.dev.survivallog.morerewards", "Config_RandomGroup", pool, "CountList");
+                Claims.TookOut(Plugin.Guid, "Config_RandomGroup", pool, "IdList");
+                Claims.TookOut(Plugin.Guid, "Config_RandomGroup", pool, "CountList");
             });
         }
     }

@@ -30,7 +30,7 @@ internal sealed class RewardsTab
     private readonly Action _reload;
     private readonly Action<string> _log;
     private readonly WebPage _page;
-    private readonly PageMailbox _inbox = PageInbox.Listen("slmod|morerewards|rewards|");
+    private readonly PageMailbox _inbox = PageInbox.Listen(RewardsPage.Prefix);
 
     public RewardsTab(string path, RewardTables tables, Func<BuiltInRewards> builtIn, Action reload, Action<string> log)
     {
@@ -40,7 +40,7 @@ internal sealed class RewardsTab
         _reload = reload;
         _log = log;
         _page = new WebPage(typeof(RewardsTab).Assembly, Resource, Global,
-            "slmod|morerewards|rewards|noscript", log)
+            RewardsPage.Prefix + RewardsPage.NoScript, log)
         {
             // The generic table, modal and code editor live in ExiledToolkit;
             // they are sent along with the page.
@@ -60,11 +60,11 @@ internal sealed class RewardsTab
             // Each taken message is reduced to a verb by RewardsPage.Verb; a save verb carries the
             // JSON after its save| prefix.
             var verb = RewardsPage.Verb(message);
-            if (verb == "load")
+            if (verb == RewardsPage.Load)
                 Load();
-            else if (verb.StartsWith("save|", StringComparison.Ordinal))
-                Save(verb.Substring("save|".Length));
-            else if (verb == "noscript")
+            else if (verb.StartsWith(RewardsPage.Save, StringComparison.Ordinal))
+                Save(verb.Substring(RewardsPage.Save.Length));
+            else if (verb == RewardsPage.NoScript)
                 _page.Install();
             else
                 _log($"rewards tab: {verb}");

@@ -19,19 +19,19 @@ public static class Payouts
 {
     public static IReadOnlyList<PointRange> LotteriesOf(IEnumerable<MrGrant> grants, int rewardId)
     {
-        return Given(grants, rewardId, "lottery").Select(Range).ToList();
+        return Given(grants, rewardId, RewardPlan.Lottery).Select(Range).ToList();
     }
 
     public static IReadOnlyList<CrateItem> CratesOf(IEnumerable<MrGrant> grants, int rewardId)
     {
-        return Given(grants, rewardId, "supply-crate").SelectMany(Items).ToList();
+        return Given(grants, rewardId, RewardPlan.SupplyCrate).SelectMany(Items).ToList();
     }
 
     public static int BanTokensOf(IEnumerable<MrGrant> grants, int rewardId)
     {
         // Each grant's token count is floored at 0 before summing, so a negative grant cannot
         // cancel out another grant.
-        return Given(grants, rewardId, "ban-tokens").Sum(grant => Math.Max(Perks.Whole(grant.Fields, "IntValue0"), 0));
+        return Given(grants, rewardId, RewardPlan.BanTokens).Sum(grant => Math.Max(Perks.Whole(grant.Fields, RewardPlan.CountField), 0));
     }
 
     public static int Draw(PointRange range, Func<int, int, int> next)
@@ -50,14 +50,14 @@ public static class Payouts
     {
         // Least is floored at 0, and Most is raised to at least Least. For example, -5 and 3 give
         // (0, 3), while 10 and 4 give (10, 10).
-        int least = Math.Max(Perks.Whole(grant.Fields, "IntValue0"), 0);
-        return new PointRange(least, Math.Max(Perks.Whole(grant.Fields, "IntValue1"), least));
+        int least = Math.Max(Perks.Whole(grant.Fields, RewardPlan.LeastField), 0);
+        return new PointRange(least, Math.Max(Perks.Whole(grant.Fields, RewardPlan.MostField), least));
     }
 
     private static IEnumerable<CrateItem> Items(MrGrant grant)
     {
-        IReadOnlyList<int> items = Numbers(grant.Fields, "Items");
-        IReadOnlyList<int> counts = Numbers(grant.Fields, "Counts");
+        IReadOnlyList<int> items = Numbers(grant.Fields, RewardPlan.ItemsField);
+        IReadOnlyList<int> counts = Numbers(grant.Fields, RewardPlan.CountsField);
         // Items are paired with counts by index before any filtering, so dropping items at 0 or
         // below does not shift the pairing. A missing count or one below 1 becomes 1. For example,
         // Items [7, 0, 9] with Counts [3] give (7, 3) and (9, 1).

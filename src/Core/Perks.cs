@@ -51,12 +51,12 @@ public sealed record Perks(
 		// The investor effect feeds two values: IntValue0 becomes RatePercent and IntValue1
 		// becomes CapAdd.
 		return new Perks(
-            Sum("more-cards", "IntValue0"),
-            Sum("more-locks", "IntValue0"),
-            Sum("free-refresh", "IntValue0"),
-            Sum("ban-tokens", "IntValue0"),
-            Sum("investor", "IntValue0"),
-            Sum("investor", "IntValue1"));
+            Sum(RewardPlan.MoreCards, RewardPlan.CountField),
+            Sum(RewardPlan.MoreLocks, RewardPlan.CountField),
+            Sum(RewardPlan.FreeRefresh, RewardPlan.CountField),
+            Sum(RewardPlan.BanTokens, RewardPlan.CountField),
+            Sum(RewardPlan.Investor, RewardPlan.RateField),
+            Sum(RewardPlan.Investor, RewardPlan.CapField));
     }
 
 	/// <summary>

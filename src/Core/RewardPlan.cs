@@ -25,7 +25,7 @@ public sealed record RewardPlan(
     IReadOnlyList<string> Problems)
 {
     /// <summary>Which More Rewards effects a reward file may give.</summary>
-    public static readonly IReadOnlyList<string> MrEffects = ["wind-power", "investor", "more-cards", "more-locks", "free-refresh", "ban-tokens", "supply-crate", "lottery"];
+    public static readonly IReadOnlyList<string> MrEffects = [WindPower, Investor, MoreCards, MoreLocks, FreeRefresh, BanTokens, SupplyCrate, Lottery];
 
     /// <summary>A game effect that runs nothing. <see cref="MrGrant"/> puts it on a More Rewards buff: the mod, not the game, does what the buff is for.</summary>
     public const string MarkerScript = "Buff_Empty";
@@ -453,7 +453,7 @@ public sealed record RewardPlan(
                 // work.
                 string script = isMr ? MarkerScript : give.Effect[GamePrefix.Length..];
                 if (_tables.EffectRunning(ScriptPrefix + script) is not int scriptEffect)
-                    return "no effect in the game runs \"game:" + script + "\"";
+                    return "no effect in the game runs \"" + GamePrefix + script + "\"";
 
                 int buff = BuffOf(level.Id) + index;
                 int effect = EffectOf(buff);

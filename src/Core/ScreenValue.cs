@@ -188,7 +188,7 @@ public static class WarmUp
         {
             var why = Blocker.Why(new RewardFacts(true, false, false, false, false, [], ["b"], 0, true), 1, language, settings.ShopLocked) ?? Blocker.NoBuysLeft(language);
             var category = RewardKind.Category("Buff/Buff_Trap_Damage");
-            var life = RewardKind.Life(RewardKind.Category("Buff/Buff_Default", "ItemSatietyStart"), 86400f);
+            var life = RewardKind.Life(RewardKind.Category(RewardKind.DefaultScript, "ItemSatietyStart"), 86400f);
             _ = RewardKind.IsTellingField("BuffSpeed");
             var cost = ShopPrice.CardCost(5, 0.1f);
             var shopJson = new ShopJson();

@@ -32,7 +32,7 @@ public static class WindLink
     }
 
     public static double Share(IEnumerable<MrGrant> grants, Func<int, bool> isOwned) =>
-        grants.Where(grant => grant.Effect == "wind-power" && isOwned(grant.RewardId))
+        grants.Where(grant => grant.Effect == RewardPlan.WindPower && isOwned(grant.RewardId))
             .Sum(grant => ShareOf(grant.Fields));
 
     /// <summary>
@@ -44,7 +44,7 @@ public static class WindLink
     /// The last FloatValue0 entry wins; a missing entry or a non-number entry counts as 0.
     /// </summary>
     private static double ShareOf(IReadOnlyList<FieldSet> fields) =>
-        fields.LastOrDefault(field => field.Field == "FloatValue0")?.Value is FieldValue.Number amount
+        fields.LastOrDefault(field => field.Field == RewardPlan.WindShare)?.Value is FieldValue.Number amount
             ? amount.Value
             : 0d;
 
