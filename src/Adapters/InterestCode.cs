@@ -135,7 +135,7 @@ internal static partial class InterestCode
             return null;
         // The method is passed as an offset from the module base, and the reader resolves its
         // offsets against that base too.
-        return FunctionTable.MethodLength(new ReadModule((offset, count) => Read(module + (nint)offset, count)), size, table,
+        return FunctionTable.MethodLength((offset, count) => Read(module + offset, count), size, table,
             method.ToInt64() - module.ToInt64());
     }
 

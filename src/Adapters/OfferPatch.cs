@@ -85,7 +85,7 @@ namespace MoreRewards.Adapters
         }
 
         public static int? First(Il2CppCollections.List<int> rewards) =>
-            rewards != null && rewards.Count > 0 ? rewards[0] : (int?)null;
+            rewards != null && rewards.Count > 0 ? rewards[0] : null;
 
         public static List<int> FromGame(Il2CppCollections.List<int> rewards)
         {

@@ -189,7 +189,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
 
         var language = configs._customCache_k__BackingField?._LanguageMap_k__BackingField;
         // A missing language map goes into the key as 0, so loading a map later changes the key.
-        return new TableKey((nint)talents.Pointer, (nint?)language?.Pointer ?? 0,
+        return new TableKey(talents.Pointer, language?.Pointer ?? 0,
             edits());
     }
 
@@ -219,7 +219,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
         return missing ?? [];
     }
 
-    private static PlanRow Read(in Config_Talent talent)
+    private static PlanRow Read(Config_Talent talent)
     {
         // Ids copies the game's lists into managed lists, and it returns an empty list when the
         // source is null.
@@ -237,7 +237,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
 
     // The buff behind a blessing names its effect; the default effect type is plain, so the change
     // is read off the fields it sets.
-    private static (string Category, RewardLife Life) Kind(in Config_Talent talent)
+    private static (string Category, RewardLife Life) Kind(Config_Talent talent)
     {
         var buff = Buff(talent);
         var effect = buff is not null ? Effect(buff) : null;
@@ -250,7 +250,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
         return (category, RewardKind.Life(category, buff?.BuffDuring));
     }
 
-    private static Config_ConditionSet? Condition(in Config_Talent talent)
+    private static Config_ConditionSet? Condition(Config_Talent talent)
     {
         // A condition set id of zero or below means the talent has no conditions.
         if (talent.ConditionSetId <= 0 || Configs()?._Config_ConditionSet_Dict is not { } conditions)
@@ -261,19 +261,19 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
         return conditions.TryGetValue(talent.ConditionSetId, out var condition) ? condition : null;
     }
 
-    private static Config_Buff? Buff(in Config_Talent talent)
+    private static Config_Buff? Buff(Config_Talent talent)
     {
         var buffs = Configs()?._Config_Buff_Dict;
         return buffs is not null && buffs.TryGetValue(talent.BuffID, out var buff) ? buff : null;
     }
 
-    private static Config_Effect? Effect(in Config_Buff buff)
+    private static Config_Effect? Effect(Config_Buff buff)
     {
         var effects = Configs()?._Config_Effect_Dict;
         return effects is not null && effects.TryGetValue(buff.EffectConfigId, out var effect) ? effect : null;
     }
 
-    private static IEnumerable<string> SetFields(in Config_Effect effect)
+    private static IEnumerable<string> SetFields(Config_Effect effect)
     {
         var names = new List<string>();
         foreach (var property in TellingFields())
@@ -304,7 +304,7 @@ internal sealed class RewardCatalog(FrameBudget budget, Func<int> edits)
                 && (property.PropertyType == typeof(int) || property.PropertyType == typeof(float)))
             .ToArray();
 
-    private static bool IsSet(PropertyInfo property, in Config_Effect effect)
+    private static bool IsSet(PropertyInfo property, Config_Effect effect)
     {
         if (property.PropertyType == typeof(int))
         {

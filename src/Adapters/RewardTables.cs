@@ -232,13 +232,13 @@ internal sealed class RewardTables
         if (replaced is null && row is Config_Talent reward) _undo.Add(() => reward._Available_k__BackingField = 0);
         // isOwnRow keeps per-field undo and reports out, since the whole row is already covered
         // above.
-        var problem = Set(row!, edit, true);
+        var problem = Set(row, edit, true);
         // A new id is reported as an added row. A replaced row is reported field by field through
         // ReportWholeRow.
         if (replaced is null)
             Claims.AddedRows(Plugin.Guid, ClassOf(edit.Table), new[] { edit.Id });
         else
-            ReportWholeRow(row!, edit);
+            ReportWholeRow(row, edit);
         return problem;
     }
 

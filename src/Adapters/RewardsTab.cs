@@ -52,10 +52,9 @@ internal sealed class RewardsTab
     public void Tick(float now)
     {
         _page.KeepInstalled(now);
-        string? message = null;
         // Drains every queued message in one tick, so several messages sent in one frame are
         // handled in order.
-        while (_inbox.TryTake(out message))
+        while (_inbox.TryTake(out var message))
         {
             // Each taken message is reduced to a verb by RewardsPage.Verb; a save verb carries the
             // JSON after its save| prefix.

@@ -55,7 +55,7 @@ internal sealed class SettingsBoard
             : type.IsEnum ? SettingKind.Choice : SettingKind.Int;
         // Min and max are taken only from an int range, and are 0 and 0 otherwise.
         var range = entry.Description.AcceptableValues as AcceptableValueRange<int>;
-        object[] tags = (object[])entry.Description.Tags ?? System.Array.Empty<object>();
+        object[] tags = entry.Description.Tags ?? System.Array.Empty<object>();
         // The first line is the English text and the second the Chinese, so "A\nB" gives "B" for
         // Chinese and "A" otherwise; with no second line both get the first.
         string[] parts = (entry.Description.Description ?? "").Split('\n');
@@ -96,9 +96,9 @@ internal sealed class SettingsBoard
     private static object Parse(System.Type type, string text)
     {
         if (type == typeof(bool))
-            return bool.TryParse(text, out bool value) ? (bool?)value : null;
+            return bool.TryParse(text, out bool value) ? value : null;
         if (type == typeof(int))
-            return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? (int?)value : null;
+            return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : null;
         // Only an exact, case-sensitive enum name is accepted, so a number or a differently cased
         // name is refused.
         return type.IsEnum && System.Enum.GetNames(type).Contains(text) ? System.Enum.Parse(type, text) : null;

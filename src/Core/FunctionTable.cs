@@ -22,15 +22,13 @@ public static class FunctionTable
                                     long methodRva)
     {
         var module = new Module(read, sizeOfImage);
-        var oneOut = table.Rva < 0 || table.Size < 0 ||
-                     (long)table.Rva + table.Size > sizeOfImage;
-        if (oneOut)
+        if (table.Rva < 0 || table.Size < 0 ||
+            (long)table.Rva + table.Size > sizeOfImage)
         {
             return null; 
         }
 
-        var begins = Starting(module, table, methodRva);
-        if (begins is not { } starting || RootOf(module, starting) != methodRva)
+        if (Starting(module, table, methodRva) is not { } starting || RootOf(module, starting) != methodRva)
         {
             return null;
         }
@@ -38,8 +36,7 @@ public static class FunctionTable
         var end = starting.End;
         for (var index = starting.Index + 1; index < table.Size / EntrySize; index++)
         {
-            var next = EntryAt(module, table, index);
-            if (next is not { } entry || entry.Begin != end ||
+            if (EntryAt(module, table, index) is not { } entry || entry.Begin != end ||
                 RootOf(module, entry) != methodRva)
             {
                 break;

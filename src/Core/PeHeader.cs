@@ -40,8 +40,7 @@ public static class PeHeader
         // four-byte address at 136 and the four-byte size at 140.
         const int DirectoryAt = DirectoriesAt + ExceptionDirectory * 8;
 
-        if (OptionalHeader(firstPage, DirectoryAt + 8) is not { } headerAt) return null;
-        int optional = headerAt;
+        if (OptionalHeader(firstPage, DirectoryAt + 8) is not { } optional) return null;
 
         // Only a PE32+ optional header is accepted, because the directory offsets used here fit
         // that layout.

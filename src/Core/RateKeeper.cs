@@ -16,11 +16,7 @@ public readonly record struct RateWrite(
     /// <summary>The units the rate amounts to before this mod adds to it.</summary>
     int BaseUnits,
     /// <summary>True when a write had already been made before this one.</summary>
-    bool IsPutBack)
-{
-	/// <summary>Whether an earlier write preceded this one since the last reset.</summary>
-	public bool IsPutBack { get; init; } = IsPutBack;
-}
+    bool IsPutBack);
 
 /// <summary>
 /// How far the reward strengthening has taken the run's own rate.

@@ -5,4 +5,4 @@ using System.Collections.Generic;
 
 namespace MoreRewards.Core;
 
-public delegate System.Nullable<int> RewardDraw(int groupId, IReadOnlyList< int > offeredSoFar);
+public delegate int? RewardDraw(int groupId, IReadOnlyList<int> offeredSoFar);

@@ -76,7 +76,7 @@ public sealed class SetupWatch
             // Example: Ask at now=0 with versions (1,1) makes _owed (1,1,1) and eager until 1, so
             // calls at 0.2 and 0.9 send. At 1.2 it sends and sets the next try to 1.7, so a call
             // at 1.5 skips.
-            if (((listVersion, settingsVersion, _asks) != _owed))
+            if ((listVersion, settingsVersion, _asks) != _owed)
             {
                 _owed = (listVersion, settingsVersion, _asks);
                 _eagerUntil = now + EagerSeconds;
