@@ -162,7 +162,7 @@ public static class RewardsPage
         writer.WriteStartArray("game");
         // Rewards are sorted by id, so the page gets a stable order whatever order the game holds
         // them in.
-        foreach (GameReward reward in game.Rewards.OrderBy((GameReward reward) => reward.Id))
+        foreach (GameReward reward in game.Rewards.OrderBy(reward => reward.Id))
             WriteReward(writer, reward);
         writer.WriteEndArray();
 
@@ -182,7 +182,7 @@ public static class RewardsPage
 
         writer.WriteStartArray("pools");
         // Pools are deduplicated and sorted ascending: 3, 1, 3 goes out as [1, 3].
-        foreach (int pool in game.Pools.Distinct().OrderBy((int pool) => pool))
+        foreach (int pool in game.Pools.Distinct().OrderBy(pool => pool))
             writer.WriteNumberValue(pool);
         writer.WriteEndArray();
 
@@ -192,7 +192,7 @@ public static class RewardsPage
         writer.WriteStartObject("poolSizes");
         // JSON property names must be strings, and the invariant culture keeps the number's text
         // the same in every culture.
-        foreach ((int pool, int size) in game.PoolSizes.OrderBy((KeyValuePair<int, int> pair) => pair.Key))
+        foreach ((int pool, int size) in game.PoolSizes.OrderBy(pair => pair.Key))
             writer.WriteNumber(pool.ToString(CultureInfo.InvariantCulture), size);
         writer.WriteEndObject();
 
@@ -228,16 +228,16 @@ public static class RewardsPage
         // Every reward icon goes under the reward group, whatever folder it sits in, and rewards
         // are listed by id.
         IEnumerable<(string Group, GameIcon Icon)> rewards = game.Rewards
-            .OrderBy((GameReward reward) => reward.Id)
+            .OrderBy(reward => reward.Id)
             .Select(reward => (RewardIcons, new GameIcon(FromRoot(reward.WebIcon), reward.Icon)));
         // Item icons are grouped by folder and ordered by folder name; OrderBy is stable, so items
         // in the same folder keep the game's order.
-        IEnumerable<(string Group, GameIcon Icon)> skills = game.Items
+        IEnumerable<(string Group, GameIcon Icon)> items = game.Items
             .Select(item => new GameIcon(FromRoot(item.WebIcon), item.Icon))
             .Select(icon => (Group: Folder(icon.WebIcon), Icon: icon))
             .OrderBy(choice => choice.Group, StringComparer.Ordinal);
 
-        foreach ((string group, GameIcon icon) in rewards.Concat(skills))
+        foreach ((string group, GameIcon icon) in rewards.Concat(items))
         {
             // Empty paths are skipped before they are recorded, and an item icon already offered
             // under rewards is skipped.
@@ -247,7 +247,7 @@ public static class RewardsPage
         }
     }
 
-    /// <summary>The folder a spell icon lives in, from the file root.</summary>
+    /// <summary>The folder an item icon lives in, from the file root.</summary>
     private static string Folder(string fromRoot)
     {
         // Returns the second-to-last segment: "Icons/Fire/bolt.png" gives "Fire". A path with
@@ -382,7 +382,7 @@ public static class RewardsPage
         writer.WriteStartArray("characters");
         // Characters are sorted by id, and each name carries both its en and zh text through
         // WriteText.
-        foreach (GameCharacter character in characters.OrderBy((GameCharacter character) => character.Id))
+        foreach (GameCharacter character in characters.OrderBy(character => character.Id))
         {
             writer.WriteStartObject();
             writer.WriteNumber("id", character.Id);
@@ -396,7 +396,7 @@ public static class RewardsPage
     {
         writer.WriteStartArray("days");
         // Days are sorted by day number, but each day's pools keep the game's order.
-        foreach (DayEntry day in days.OrderBy((DayEntry day) => day.Day))
+        foreach (DayEntry day in days.OrderBy(day => day.Day))
         {
             writer.WriteStartObject();
             writer.WriteNumber("day", day.Day);
