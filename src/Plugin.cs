@@ -60,21 +60,21 @@ public sealed class Plugin : BasePlugin
             new ConfigDescription("Turn the mod on or off. false leaves the end-of-day rewards, the refresh cost and the interest on survival points as the game has them, and takes the mod's buttons off the rewards screen. Applies at once.\n开启或关闭本模组。设为 false 时，每天结束时的生存规划、刷新花费和生存点回息都保持游戏原样，生存规划界面上也不再显示本模组的按钮。立即生效。"));
         ConfigEntry<int> optionCount = Config.Bind("Rewards", "OptionCount", RewardSettings.GameOptionCount,
             new ConfigDescription("How many rewards you can choose from at the end of a day and after each refresh. 3 is the game's number, and you can set any number from 3 to 20.\n每天结束时和每次刷新后可供选择的生存规划数量。3 是游戏原本的数量，可设为 3 到 20 之间的任意数。",
-                new AcceptableValueRange<int>(RewardSettings.GameOptionCount, RewardSettings.MostOptions), "ModManager.ShowWhen=General.Enabled", WorldRule.Tag));
+                new AcceptableValueRange<int>(RewardSettings.GameOptionCount, RewardSettings.MostOptions), ScreenConfig.Shown, WorldRule.Tag));
         // -1 is the sentinel for automatic. It reaches RefreshCostText as a FixedRefreshCost with
         // no value.
         ConfigEntry<int> refreshCost = Config.Bind("Rewards", "RefreshCost", RewardSettings.AutomaticRefreshCost,
             new ConfigDescription("How many survival points a refresh costs. -1 is automatic: with 3 rewards a refresh costs what the game charges, and it costs 1 more at 4, 6, 8 rewards and so on (4 or 5 rewards cost 3, 6 or 7 cost 4, 10 cost 6). 0 makes every refresh free, and any number from 1 to 99 is the cost of every refresh.\n每次刷新花费的生存点。-1 为自动：3 个生存规划时与游戏原价相同，数量到 4、6、8 个等时各加 1 点（4 或 5 个花 3 点，6 或 7 个花 4 点，10 个花 6 点）。0 表示刷新免费，1 到 99 则是每次刷新的固定花费。",
-                new AcceptableValueRange<int>(RewardSettings.AutomaticRefreshCost, RewardSettings.MostRefreshCost), "ModManager.ShowWhen=General.Enabled", WorldRule.Tag));
+                new AcceptableValueRange<int>(RewardSettings.AutomaticRefreshCost, RewardSettings.MostRefreshCost), ScreenConfig.Shown, WorldRule.Tag));
         ConfigEntry<int> interestRate = Config.Bind("Interest", "InterestRate", InterestRate.DefaultRate,
             new ConfigDescription("The interest rate, in percent, on the survival points you hold when a day ends. 0 keeps the game's rate of 5%, and any number from 1 to 100 sets a new rate. The interest still stops at MaxInterest.\n每天结算时持有生存点的回息比例（百分比）。设为 0 保持游戏原本的 5%，设为 1 到 100 则以该数作为新的比例。回息仍受 MaxInterest 上限限制。",
-                new AcceptableValueRange<int>(0, InterestRate.MostRate), "ModManager.ShowWhen=General.Enabled", WorldRule.Tag));
+                new AcceptableValueRange<int>(0, InterestRate.MostRate), ScreenConfig.Shown, WorldRule.Tag));
         ConfigEntry<int> maxInterest = Config.Bind("Interest", "MaxInterest", InterestCap.DefaultCap,
             new ConfigDescription("The most interest your survival points can earn when a day ends. 0 keeps the game's limit of 10, and any number from 1 to 100 sets a new limit. The interest is the points you hold times InterestRate, rounded down, and at least 1 while you hold any points.\n每天结算时生存点回息的上限。设为 0 保持游戏原本的上限 10，设为 1 到 100 则以该数作为新的上限。回息为持有生存点乘以 InterestRate 的比例，向下取整，只要持有生存点就至少 1 点。",
-                new AcceptableValueRange<int>(0, InterestCap.MostCap), "ModManager.ShowWhen=General.Enabled", WorldRule.Tag));
+                new AcceptableValueRange<int>(0, InterestCap.MostCap), ScreenConfig.Shown, WorldRule.Tag));
         ConfigEntry<bool> extraRewards = Config.Bind("Rewards", "ExtraRewards", false,
             new ConfigDescription("Adds 39 new rewards to the end-of-day cards: higher levels of the game's rewards, airdrops, more cards, more locks, free refreshes, free bans, more interest, supply crates with glass in them and lottery tickets. It also lets 11 rewards the game never offers show up on the cards: Scavenger Drone and the drone part blueprints. You can change or turn off each one in the Rewards tab. Applies at once.\n在每天结束时的生存规划中加入 39 个新奖励：游戏奖励的更高等级、物资空投、更多卡片、更多锁定、免费刷新、免费禁用、更高回息、含玻璃的补给箱和彩票。另外让游戏从不提供的 11 个奖励也能出现：拾荒无人机和无人机零件图纸。可以在奖励页逐个修改或关闭。立即生效。",
-                null, "ModManager.ShowWhen=General.Enabled", WorldRule.Tag));
+                null, ScreenConfig.Shown, WorldRule.Tag));
 
         ModLog log = new ModLog(Log, "more-rewards.log") { MaxFileBytes = MaxLogBytes };
         // Null while the mod is off, so the start line reports the game's cap. It is used only for

@@ -22,7 +22,7 @@ internal sealed class ScreenConfig
     /// Passed as tags to each entry's ConfigDescription: the Locks and Cards entries and
     /// ShopEnabled take Shown, while the shop entries bound after ShopEnabled take ShopShown.
     /// </summary>
-    private const string Shown = "ModManager.ShowWhen=General.Enabled";
+    internal const string Shown = "ModManager.ShowWhen=General.Enabled";
     private const string ShopShown = "ModManager.ShowWhen=Shop.ShopEnabled";
 
     private readonly ConfigEntry<int> _optionCount;
